@@ -211,6 +211,44 @@ namespace MultiMediaCenter
             return items.OrderBy(item => item.FileName).ToList();
         }
 
+        /// <summary>
+        /// Builds the tree below a root titled title: each item goes under folder items made along
+        /// its RelativePath, and a folder met again, from the same or another source folder, is
+        /// reused; files keep the order of the list.
+        /// </summary>
+        public static T BuildTree(List<T> items, string title)
+        {
+            var root = new T();
+            root.Title = title;
+            root.Children = new List<T>();
+            foreach (var item in items)
+            {
+                BaseItem<T> parent = root;
+                string folderName = item.SourcePath;
+                if (item.RelativePath.Length > 0)
+                {
+                    foreach (var name in item.RelativePath.Split(Path.DirectorySeparatorChar))
+                    {
+                        folderName = Path.Combine(folderName, name);
+                        var folder = parent.GetFolderByFolderName(name);
+                        if (folder == null)
+                        {
+                            var newFolder = new T();
+                            newFolder.Title = name;
+                            newFolder.FolderName = folderName;
+                            newFolder.SourcePath = item.SourcePath;
+                            newFolder.Children = new List<T>();
+                            parent.Children.Add(newFolder);
+                            folder = newFolder;
+                        }
+                        parent = folder;
+                    }
+                }
+                parent.Children.Add(item);
+            }
+            return root;
+        }
+
         private List<T> AsListDoExpandFolders()
         {
             var listTop = new List<T>();

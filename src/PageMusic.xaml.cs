@@ -1084,7 +1084,7 @@ namespace MultiMediaCenter
 				}
 				else
 				{
-					var ea = new RemoteControlEventArgs(_lastKeyPressedWhileAnimating, InputDevice.Key);
+					var ea = new RemoteControlEventArgs(_lastKeyPressedWhileAnimating, RemoteControl.InputDevice.Key);
 					RemoteOrKeyboard_ButtonPressed(null, ea);
 				}
 			}

@@ -1087,7 +1087,7 @@ namespace MultiMediaCenter
           return;
         }
 
-        var args = new RemoteControlEventArgs(_lastKeyPressedWhileAnimating, InputDevice.Key);
+        var args = new RemoteControlEventArgs(_lastKeyPressedWhileAnimating, RemoteControl.InputDevice.Key);
         RemoteOrKeyboard_ButtonPressed(null, args);
       }
     }

@@ -175,7 +175,7 @@ namespace MultiMediaCenter
         void MediaPlayer_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             // A left click on the video acts like the Space button and toggles pause and play.
-            Remote_ButtonPressed(sender, new RemoteControlEventArgs(MediaCenterButton.Space, InputDevice.Key));
+            Remote_ButtonPressed(sender, new RemoteControlEventArgs(MediaCenterButton.Space, RemoteControl.InputDevice.Key));
         }
 
         BitmapSource CaptureScreen(Visual target)

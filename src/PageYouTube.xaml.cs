@@ -572,11 +572,11 @@ namespace MultiMediaCenter
                 // list.
                 if (isFromPlaylist)
                 {
-                  StateNavigator.NavigateToVideoPlayer(item.FileName, item.Title, new DelegateVideoEndedCallback(VideoEnded));
+                  StateNavigator.NavigateToVideoPlayer(item.FileName, item.Title, new DelegateVideoEndedCallback(VideoEnded), null);
                 }
                 else
                 {
-                  StateNavigator.NavigateToVideoPlayer(item.FileName, item.Title);
+                  StateNavigator.NavigateToVideoPlayer(item.FileName, item.Title, null, null);
                 }
               }
             }
@@ -589,14 +589,14 @@ namespace MultiMediaCenter
                 var foundItem = _downloadedVideos.Children.Where(i => i.LinkUrl == item.LinkUrl).FirstOrDefault();
                 if (foundItem != null && File.Exists(foundItem.FileName))
                 {
-                  StateNavigator.NavigateToVideoPlayer(foundItem.FileName, foundItem.Title);
+                  StateNavigator.NavigateToVideoPlayer(foundItem.FileName, foundItem.Title, null, null);
                   return;
                 }
                 DownloadYouTubeVideo(item);
               }
               else
               {
-                StateNavigator.NavigateToVideoPlayer(item.GetStreamLink(), item.Title);
+                StateNavigator.NavigateToVideoPlayer(item.GetStreamLink(), item.Title, null, null);
               }
             }
           }
@@ -1050,7 +1050,7 @@ namespace MultiMediaCenter
         }
         else
         {
-          RemoteControlEventArgs args = new RemoteControlEventArgs(_lastKeyPressedWhileAnimating, InputDevice.Key);
+          RemoteControlEventArgs args = new RemoteControlEventArgs(_lastKeyPressedWhileAnimating, RemoteControl.InputDevice.Key);
           RemoteOrKeyboard_ButtonPressed(null, args);
         }
       }

@@ -400,9 +400,7 @@ namespace MultiMediaCenter
         {
             if (Children.Count > 0)
             {
-                // Integer division: 7 children give steps of 51, so the spacing does not close the
-                // full circle.
-                double incrementBy = 360 / Children.Count;
+                double incrementBy = 360.0 / Children.Count;
                 // The first child sits at 270, the bottom, which is where the selected item is
                 // shown largest.
                 double angle = 270d;
