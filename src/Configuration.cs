@@ -143,9 +143,7 @@ namespace MultiMediaCenter
                 label.FontFamily = new FontFamily(StateNavigator.Configuration.Video.SubtitleFontName);
             }
 
-            // The size is gated on the font name, so an empty name also leaves the label's size
-            // unchanged.
-            if (!string.IsNullOrEmpty(StateNavigator.Configuration.Video.SubtitleFontName))
+            if (StateNavigator.Configuration.Video.SubtitleFontSize > 0)
             {
                 label.FontSize = StateNavigator.Configuration.Video.SubtitleFontSize;
             }

@@ -67,8 +67,8 @@ namespace MultiMediaCenter
       int y = GetYearFromTitleString(line);
       if (y > ImdbFromYear)
       {
-        int j = line.IndexOf(y.ToString());
-        return line.Substring(0, j + 5).Trim();
+        int j = line.IndexOf("(" + y.ToString() + ")");
+        return line.Substring(0, j + 6).Trim();
       }
       return string.Empty;
     }

@@ -862,10 +862,10 @@ namespace MultiMediaCenter
             movieItem.Title = Path.GetFileNameWithoutExtension(fileName);
             movieItem.FolderName = Path.GetDirectoryName(fileName);
             movieItem.SourcePath = parentFolder;
-            // The .movid is applied before the .nfo, so matching fields found in the nfo override
-            // those from the movid.
-            AddMovIdInformation(movieItem, movieItem.FileName.Replace(Path.GetExtension(movieItem.FileName), ".movid"));
+            // The .nfo is applied before the .movid, so the values saved in the movid override
+            // those from the nfo.
             AddNfoInformation(movieItem, movieItem.FileName.Replace(Path.GetExtension(movieItem.FileName), ".nfo"));
+            AddMovIdInformation(movieItem, movieItem.FileName.Replace(Path.GetExtension(movieItem.FileName), ".movid"));
 
             movies.Add(movieItem);
         }
@@ -1027,7 +1027,7 @@ namespace MultiMediaCenter
                 if (!String.IsNullOrEmpty(value)) movieItem.Year = value;
                 value = GetTagFromNfoLines(lines, "THEATERDATE");
                 if (!String.IsNullOrEmpty(value)) movieItem.Year = value;
-                value = GetTagFromNfoLines(lines, "THEATRE DATE");
+                value = GetTagFromNfoLines(lines, "THEATER DATE");
                 if (!String.IsNullOrEmpty(value)) movieItem.Year = value;
 
                 value = GetTagFromNfoLines(lines, "RATiNG");

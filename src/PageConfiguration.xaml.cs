@@ -408,6 +408,14 @@ namespace MultiMediaCenter
         item1.IsSelected = StateNavigator.Configuration.Video.VideoPlayer == ExternalVideoPlayer.VlcPlayer;
         ComboBoxVideoPlayer.Items.Add(item1);
       }
+
+      if (ExternalVideoPlayersUtility.IsExternalVideoPlayerInstalled(ExternalVideoPlayer.ZoomPlayer))
+      {
+        item1 = new ComboBoxItem();
+        item1.Content = "Zoom Player";
+        item1.IsSelected = StateNavigator.Configuration.Video.VideoPlayer == ExternalVideoPlayer.ZoomPlayer;
+        ComboBoxVideoPlayer.Items.Add(item1);
+      }
     }
 
     private void InitializeYouTubeConfiguration()

@@ -60,8 +60,8 @@ namespace MultiMediaCenter
         {
             if (e.Button == MediaCenterButton.Play)
             {
-                // Play is ignored and no message is shown.
-                return;
+                this.dvdPlayer.Play();
+                this.ShowMessage("Play");
             }
             else if (e.Button == MediaCenterButton.Pause)
             {

@@ -53,7 +53,7 @@ namespace MultiMediaCenter
       System.Windows.Controls.MenuItem mi = Utility.MakeMenuItem("Keyboard");
       mi.Click += new RoutedEventHandler((object sender, RoutedEventArgs e) =>
       {
-        StateNavigator.Navigate(MmcPage.Keyboard);
+        StateNavigator.Navigate(MmcPage.Keyboard, this);
       });
       cm.Items.Add(mi);
 

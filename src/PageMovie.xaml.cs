@@ -337,6 +337,7 @@ namespace MultiMediaCenter
             mit = Utility.MakeMenuItem("Main menu");
             mit.Click += delegate
                         {
+                            _screensaverTimer.Stop();
                             StateNavigator.Navigate(MmcPage.MainMenu);
                         };
             cm.Items.Add(mit);
@@ -559,14 +560,13 @@ return _root;
             foreach (var movieItem in list)
             {
                 // Integer division rounds down to whole megabytes. A 1.5 GB file is 1536 MB and
-                // lands in "1 - 5 GB". The second limit is 102, so files from 50 up to 101 MB get
-                // the "50 - 100 MB" bucket.
+                // lands in "1 - 5 GB".
                 long mb = movieItem.FileSize/1024/1024;
                 if(mb < 50)
                 {
                     AddToOrMakeElement(root, movieItem, "< 50 MB");
                 }
-                else if(mb < 102)
+                else if(mb < 100)
                 {
                     AddToOrMakeElement(root, movieItem, "50 - 100 MB");
                 }                
@@ -1403,9 +1403,8 @@ return _root;
                 else
                 {
                     LoadMovieXml();
-                    // The saved playlist is loaded only on this path.
-                    LoadPlayList();
                 }
+                LoadPlayList();
             }
 
             // The two info boxes take 40% of the width each, and the three spacer labels share the
@@ -1645,6 +1644,7 @@ return _root;
             // The first button leaves the page instead of showing its empty "Menu" item.
             if(StackPanelNavigation.Children[0]==sender)
             {
+                _screensaverTimer.Stop();
                 StateNavigator.Navigate(MmcPage.MainMenu);
                 return;
             }
@@ -2404,7 +2404,7 @@ return _root;
 
             GridPopup.BeginAnimation(OpacityProperty, opacityAnimation);
 
-            ShowPopupBackground();
+            HidePopupBackground();
 
             // The search result opens as a new crumb under the current view. The match ignores
             // case and looks anywhere in the title.

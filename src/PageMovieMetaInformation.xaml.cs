@@ -197,9 +197,9 @@ namespace MultiMediaCenter
                 }
                 else if (movieItem.Children.Count == 1)
                 {
-                   // A folder with exactly one child shows the item's FileName, not the folder
+                   // A folder with exactly one child shows that child's file name, not the folder
                    // path.
-                   LabelFileName.Content = System.IO.Path.GetFileName(movieItem.FileName); 
+                   LabelFileName.Content = System.IO.Path.GetFileName(movieItem.Children[0].FileName); 
                 }
                 else
                 {

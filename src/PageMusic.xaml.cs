@@ -163,9 +163,9 @@ namespace MultiMediaCenter
 				{
 					if (_mediaPlayer.NaturalDuration.HasTimeSpan)
 					{
-						// Skips ahead 5 seconds, but only when the new position stays before the
-						// track's end. For example, 1:58 in a 2:00 track does nothing.
-						TimeSpan positionPlus15 = _mediaPlayer.Position + TimeSpan.FromSeconds(5);
+						// Skips ahead 15 seconds, but only when the new position stays before the
+						// track's end. For example, 1:50 in a 2:00 track does nothing.
+						TimeSpan positionPlus15 = _mediaPlayer.Position + TimeSpan.FromSeconds(15);
 						if (positionPlus15 < _mediaPlayer.NaturalDuration.TimeSpan)
 						{
 							_mediaPlayer.Position = positionPlus15;
@@ -285,7 +285,7 @@ namespace MultiMediaCenter
 			{
 				// With auto-scan on, the cached tree is loaded first. RebuildXml can then copy
 				// tags and thumbnails from it, so unchanged files are not re-read.
-				if (StateNavigator.Configuration.Video.AutoScan == true)
+				if (StateNavigator.Configuration.Music.AutoScan == true)
 				{
 					if (File.Exists(MusicItem.CacheXmlFile) == true)
 					{
@@ -482,6 +482,8 @@ namespace MultiMediaCenter
 			{
 				if (musicItem.IsFile == true)
 				{
+					// A single song ends without continuing into the playlist.
+					_playlistIndex = -1;
 					PlayMusic(musicItem);
 					return;
 				}
@@ -530,7 +532,7 @@ namespace MultiMediaCenter
 			MusicItem selectedItem = SelectedMusicItem;
 			if (selectedItem != null)
 			{
-				Utility.OpenFolder(selectedItem.FileName);
+				Utility.OpenFolder(selectedItem.FolderName);
 			}
 		}
 
@@ -687,11 +689,10 @@ namespace MultiMediaCenter
 				_worker.ReportProgress(sum);
 				// Matching is by path: files by FileName and folders by FolderName. A renamed or
 				// moved file counts as new and is re-read.
-				MusicItem oldMusicItem = _oldItems.Where(oi => (oi.IsFile == true && oi.FileName == item.FileName) || (oi.IsFolder == true && oi.FolderName == item.FolderName)).FirstOrDefault();
+				MusicItem oldMusicItem = _oldItems.Where(oi => (oi.IsFile == true && oi.FileName == item.FileName) || (oi.IsFolder == true && item.IsFolder == true && oi.FolderName == item.FolderName)).FirstOrDefault();
 				if (oldMusicItem != null)
 				{
-					// Cached values are copied instead of reading tags again. Artist, Album and
-					// Date are not copied in this branch.
+					// Cached values are copied instead of reading tags again.
 					item.ImageFileName = oldMusicItem.ImageFileName;
 					item.ThumbnailImageFileName = oldMusicItem.ThumbnailImageFileName;
 					if (item.IsFile == true)
@@ -700,6 +701,9 @@ namespace MultiMediaCenter
 						item.Genre = oldMusicItem.Genre;
 						item.Title = oldMusicItem.Title;
 						item.TrackNumber = oldMusicItem.TrackNumber;
+						item.Artist = oldMusicItem.Artist;
+						item.Album = oldMusicItem.Album;
+						item.Date = oldMusicItem.Date;
 					}
 				}
 				else
@@ -830,10 +834,10 @@ namespace MultiMediaCenter
 					}
 					else if (_repeatWhenDone == true)
 					{
-						// Repeat restarts at the first entry. Clearing the flags below means the
-						// repeated pass ends without repeating again.
+						// Repeat restarts at the first entry and keeps the flag for the next round.
 						_playlistIndex = 0;
 						PlayMusic(_playlist.Children[_playlistIndex]);
+						return;
 					}
 				}
 				_shutdownWhenDone = false;
@@ -1376,8 +1380,8 @@ namespace MultiMediaCenter
 		{
 			if (_playlist != null && _playlist.Children.Count > 0)
 			{
-				// A double-click always starts from the first entry, not the clicked one.
-				_playlistIndex = 0;
+				// A double-click plays from the clicked entry, or from the first when none is selected.
+				_playlistIndex = Math.Max(ListBoxPlaylist.SelectedIndex, 0);
 				PlayMusic(_playlist.Children[_playlistIndex]);
 			}
 		}

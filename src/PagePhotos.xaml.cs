@@ -181,7 +181,7 @@ namespace MultiMediaCenter
     {
       if (null == _root)
       {
-        if (StateNavigator.Configuration.Video.AutoScan)
+        if (StateNavigator.Configuration.Photos.AutoScan)
         {
           if (File.Exists(PhotoItem.CacheXmlFile))
           {
@@ -655,6 +655,7 @@ namespace MultiMediaCenter
       //User is on root folder and want to go home
       if ((StackPanelNavigation.Children[0] == sender))
       {
+        _screensaverTimer.Stop();
         StateNavigator.Navigate(MmcPage.MainMenu);
       }
       else
@@ -759,6 +760,7 @@ namespace MultiMediaCenter
       var itemMenu = Utility.MakeMenuItem("Main menu");
       itemMenu.Click += (object sender, RoutedEventArgs e) =>
       {
+        _screensaverTimer.Stop();
         StateNavigator.Navigate(MmcPage.MainMenu);
       };
       contextMenu.Items.Add(itemMenu);

@@ -168,6 +168,7 @@ namespace MultiMediaCenter
       if (e.Button == MediaCenterButton.Back || e.Button == MediaCenterButton.Clear)
       {
         StateNavigator.NavigateBack();
+        StateNavigator.ResumeAudio();
       }
       else if (e.Button == MediaCenterButton.Pause)
       {

@@ -62,6 +62,14 @@ namespace MultiMediaCenter
             set { _mediaFileName = value; }
         }
 
+        /// <summary>
+        /// The file playing now: the playlist's current track, or MediaFileName without a playlist.
+        /// </summary>
+        private string PlayingFileName
+        {
+            get { return _playlist == null ? _mediaFileName : _playlist[_playlistIndex].FileName; }
+        }
+
         public List<MovieItem> Playlist
         {
             get { return _playlist; }
@@ -250,7 +258,7 @@ namespace MultiMediaCenter
                 {
                     // The handler gets one string of the form "<jpeg path>?<media file name>",
                     // with the two parts joined by '?'.
-                    SaveScreenCapHandler(fileName + "?" + _mediaFileName, null);
+                    SaveScreenCapHandler(fileName + "?" + PlayingFileName, null);
                 }
             }
             catch (Exception) { }
@@ -532,7 +540,7 @@ namespace MultiMediaCenter
 
         private string GetSubtitleNameFromTwoLetterIsoLanguageName(string twoLetterIsoLanguageName)
         {
-            string x = this._mediaFileName.Substring(0, this._mediaFileName.Length - System.IO.Path.GetExtension(this._mediaFileName).Length);
+            string x = this.PlayingFileName.Substring(0, this.PlayingFileName.Length - System.IO.Path.GetExtension(this.PlayingFileName).Length);
 
             // For example, "C:\v\movie.avi" with "en" gives "C:\v\movie.en.srt".
             string srtFile = x + "." + twoLetterIsoLanguageName + ".srt";

@@ -668,9 +668,10 @@ namespace MultiMediaCenter
     {
       if (position >= total)
       {
-        // The index is not advanced here. The one-second timer calls PlaylistTimer_Tick, which
-        // advances it, so the player is not reentered from its own callback.
-        if (_playlistIndex < _playlist.Children.Count)
+        // The index is not advanced here. While a next entry exists, the one-second timer calls
+        // PlaylistTimer_Tick, which advances it, so the player is not reentered from its own
+        // callback.
+        if (_playlist.Children.Count > _playlistIndex + 1)
         {
           _playlistTimer = new System.Windows.Forms.Timer();
           _playlistTimer.Tick += PlaylistTimer_Tick;
@@ -731,6 +732,7 @@ namespace MultiMediaCenter
     {
       if (StackPanelNavigation.Children[0] == sender)
       {
+        _screensaverTimer.Stop();
         StateNavigator.Navigate(MmcPage.MainMenu);
         return;
       }
@@ -794,6 +796,7 @@ namespace MultiMediaCenter
       item = Utility.MakeMenuItem("Main menu");
       item.Click += delegate
       {
+        _screensaverTimer.Stop();
         StateNavigator.Navigate(MmcPage.MainMenu);
       };
       menu.Items.Add(item);
@@ -1663,7 +1666,7 @@ namespace MultiMediaCenter
 
     private void ButtonShowTopRated_Click(object sender, RoutedEventArgs e)
     {
-      _root = new YouTubeItem("Most viewed") { Children = YouTubeItem.LoadTopRatedVideos() };
+      _root = new YouTubeItem("Top rated") { Children = YouTubeItem.LoadTopRatedVideos() };
       InitializeNavigation();
       HideYouTubePopupCommands();
     }
@@ -1710,7 +1713,7 @@ namespace MultiMediaCenter
         if (_searchIndex >= 0)
         {
           search = search.Replace("  ", " ");
-          _root = new YouTubeItem("Search: " + search) { Children = YouTubeItem.LoadVideosBySearch(search, 1) };
+          _root = new YouTubeItem("Search: " + search) { Children = YouTubeItem.LoadVideosBySearch(search, _searchIndex + 1) };
           InitializeNavigation();
           HideYouTubePopupCommands();
           ButtonSearchPrevious25.Visibility = Visibility.Visible;
@@ -1733,7 +1736,7 @@ namespace MultiMediaCenter
       {
         _searchIndex += 25;
         search = search.Replace("  ", " ");
-        _root = new YouTubeItem("Search: " + search) { Children = YouTubeItem.LoadVideosBySearch(search, _searchIndex) };
+        _root = new YouTubeItem("Search: " + search) { Children = YouTubeItem.LoadVideosBySearch(search, _searchIndex + 1) };
         InitializeNavigation();
         HideYouTubePopupCommands();
       }
@@ -1763,14 +1766,15 @@ namespace MultiMediaCenter
           catch (Exception)
           { }
 
-          // The item is removed from the shown root and, matched by VideoId, from the downloads
-          // list and the playlist. Each list that changes is saved.
-          _root.Children.Remove(item);
+          // The item is removed, matched by VideoId, from the downloads list and the playlist,
+          // and from the shown root, which may be the downloads list itself, after the check.
+          // Each list that changes is saved.
           if (_downloadedVideos != null && _downloadedVideos.Children.Contains(item))
           {
             _downloadedVideos.Children.RemoveAll(p => p.VideoId == item.VideoId);
             SaveDownloadedFileList();
           }
+          _root.Children.Remove(item);
           if (_playlist != null && _playlist.Children.Count > 0)
           {
             _playlist.Children.RemoveAll(p => p.VideoId == item.VideoId);

@@ -420,12 +420,10 @@ namespace MultiMediaCenter
             {
                 if (NumberOfVisibleItems < Children.Count)
                 {
-                    // This is one past the item just after the window, so the child right after
-                    // the window is neither shown nor parked.
-                    int i = _startIndex + NumberOfVisibleItems + 1;
+                    int i = _startIndex + NumberOfVisibleItems;
 
                     if (i >= Children.Count)
-                        i = _startIndex + NumberOfVisibleItems - Children.Count + 1;
+                        i = _startIndex + NumberOfVisibleItems - Children.Count;
 
                     return Children[i];
                 }
