@@ -650,7 +650,7 @@ Name                                               Genre
     /// </summary>
     private bool LoadOptimizedLists()
     {
-      if (!File.Exists(_imdbImportDirectory + "movies.txt") && File.Exists(_imdbImportDirectory + @"movies.list"))
+      if (!File.Exists(_imdbImportDirectory + "Movies.txt") && File.Exists(_imdbImportDirectory + @"movies.list"))
       {
         OptimizeMovies();
       }
@@ -684,7 +684,7 @@ Name                                               Genre
 
       if (File.Exists(_imdbImportDirectory + "Movies.txt"))
       {
-        _movies = LoadRawList(_imdbImportDirectory + "movies.txt");
+        _movies = LoadRawList(_imdbImportDirectory + "Movies.txt");
         return true;
       }
       return false;

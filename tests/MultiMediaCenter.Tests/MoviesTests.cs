@@ -1,0 +1,78 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using MultiMediaCenter;
+using Xunit;
+
+public class MoviesTests
+{
+    [Fact]
+    public void ARescanKeepsTheEditedMovIdOverTheNfo()
+    {
+        string folder = TestSetup.MakeTempFolder();
+        File.WriteAllText(Path.Combine(folder, "fargo.avi"), "video");
+        File.WriteAllLines(Path.Combine(folder, "fargo.nfo"), new[] { "Genre: Crime", "Theater Date: 1996", "Rating: 5.0/10" });
+        File.WriteAllText(Path.Combine(folder, "fargo.movid"), "<movie_info><title>Fargo</title><rating>8.1</rating></movie_info>");
+        List<string> sourceFolders = StateNavigator.Configuration.Video.SourceFolders;
+        sourceFolders.Add(folder);
+        MovieItem movie;
+        try
+        {
+            movie = Assert.Single(MovieItem.GetMovieFileList());
+        }
+        finally
+        {
+            sourceFolders.Clear();
+        }
+
+        Assert.Equal("Fargo", movie.Title);
+        Assert.Equal("8.1", movie.ImdbRating);
+        Assert.Equal("1996", movie.Year);
+        Assert.Equal("Crime", movie.Genre);
+    }
+
+    [Fact]
+    public void ImportedImdbListsAreSearched()
+    {
+        string imdb = StateNavigator.BaseDirectory + @"IMDB\";
+        Directory.CreateDirectory(imdb);
+        foreach (string derived in new[] { "Movies.txt", "Ratings_1.txt", "Ratings_F.txt", "Genres_F.txt" })
+            File.Delete(imdb + derived);
+        File.WriteAllLines(imdb + "movies.list", new[] { "MOVIES LIST", "===========", "1984 (1984)\t\t\t1984", "Fargo (1996)\t\t\t1996", "Metropolis (1927)\t\t\t1927" });
+        File.WriteAllLines(imdb + "ratings.list", new[] { "New  Distribution  Votes  Rank  Title", "      0000001222  120000   7.1  1984 (1984)", "      0000000125  500000   8.1  Fargo (1996)" });
+        File.WriteAllLines(imdb + "genres.list", new[] { "THE GENRES LIST", "===============", "Fargo (1996)\t\t\t\tCrime", "Fargo (1996)\t\t\t\tThriller" });
+
+        var search = new Imdb();
+        Assert.Equal(new[] { "1984 (1984)" }, search.Search("1984"));
+        Assert.Equal(new[] { "Fargo (1996)" }, search.Search("the fargo"));
+        Assert.Empty(search.Search("metropolis"));
+
+        MovieItem movie = search.SearchExact("Fargo (1996)");
+        Assert.Equal("Fargo", movie.Title);
+        Assert.Equal("1996", movie.Year);
+        Assert.Equal("8.1 (500000 votes)", movie.ImdbRating);
+        Assert.Equal("Crime/Thriller", movie.Genre);
+        Assert.Equal("7.1 (120000 votes)", search.SearchExact("1984 (1984)").ImdbRating);
+    }
+
+    [Fact]
+    public void AnExternalPlayerGetsAPlaylistInItsFormat()
+    {
+        var files = new List<string> { @"C:\a.avi", @"C:\b.avi" };
+        var expected = new[]
+        {
+            new { Player = ExternalVideoPlayer.VlcPlayer, Extension = ".xspf", Text = "<track><location>C:\\a.avi</location></track>" },
+            new { Player = ExternalVideoPlayer.MediaPlayerClassic, Extension = ".m3u", Text = "#Two parts\r\nC:\\a.avi\r\nC:\\b.avi\r\n" },
+            new { Player = ExternalVideoPlayer.WindowsMediaPlayer, Extension = ".wpl", Text = "<media src=\"C:\\b.avi\"/>" }
+        };
+        foreach (var format in expected)
+        {
+            string fileName = ExternalVideoPlayersUtility.MakePlaylist("Two parts", files, format.Player);
+
+            Assert.EndsWith(format.Extension, fileName);
+            string text = File.ReadAllText(fileName);
+            Assert.Contains(format.Text, text);
+            Assert.Contains("Two parts", text);
+        }
+    }
+}
