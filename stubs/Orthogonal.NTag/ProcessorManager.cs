@@ -80,8 +80,12 @@ namespace Orthogonal.NTag
                     string id = frame.FrameId.ToString();
                     string[] text = frame is TagLib.Id3v2.TextInformationFrame ? ((TagLib.Id3v2.TextInformationFrame)frame).Text
                         : frame is TagLib.Id3v2.UrlLinkFrame ? ((TagLib.Id3v2.UrlLinkFrame)frame).Text : null;
-                    if (text != null)
-                        frames.Add(id, string.Join("/", text));
+                    if (text == null)
+                        continue;
+                    // A genre may be given by its number in the ID3 genre list.
+                    if (id == "TCON")
+                        text = text.Select(genre => TagLib.Genres.IndexToAudio(genre) ?? genre).ToArray();
+                    frames.Add(id, string.Join("/", text));
                 }
             }
             return new ParseResults() { Tag = new TagData() { Frames = frames } };
