@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
@@ -104,7 +105,7 @@ namespace MultiMediaCenter
         public void LoadSubRip(string fileName, Style labelStyle)
         {
             Lines = new List<SubtitleLine>();
-            string[] rows = File.ReadAllLines(fileName);
+            string[] rows = ReadText(fileName).Split('\n').Select(row => row.TrimEnd('\r')).ToArray();
             for (int i = 0; i < rows.Length; i++)
             {
                 int arrow = rows[i].IndexOf("-->");
@@ -120,6 +121,23 @@ namespace MultiMediaCenter
                 Lines.Add(new SubtitleLine(from, to, string.Join(Environment.NewLine, text)) { LabelStyle = labelStyle });
             }
             _index = -1;
+        }
+
+        /// <summary>
+        /// SubRip files name no encoding: a file that is not UTF-8 is read as Latin-1, as older
+        /// subtitles often are.
+        /// </summary>
+        private static string ReadText(string fileName)
+        {
+            byte[] bytes = File.ReadAllBytes(fileName);
+            try
+            {
+                return new UTF8Encoding(false, true).GetString(bytes).TrimStart('\uFEFF');
+            }
+            catch (DecoderFallbackException)
+            {
+                return Encoding.Latin1.GetString(bytes);
+            }
         }
 
         private static bool TryParseTime(string text, out long milliseconds)
