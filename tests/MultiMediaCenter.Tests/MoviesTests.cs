@@ -32,6 +32,39 @@ public class MoviesTests
     }
 
     [Fact]
+    public void AFolderOfPartsIsOneMovieWithTheFoldersInfo()
+    {
+        string folder = TestSetup.MakeTempFolder();
+        string heat = Path.Combine(folder, "Heat");
+        string mixed = Path.Combine(folder, "Mixed");
+        Directory.CreateDirectory(heat);
+        Directory.CreateDirectory(mixed);
+        foreach (string part in new[] { Path.Combine(heat, "heat cd1.avi"), Path.Combine(heat, "heat cd2.avi"), Path.Combine(mixed, "alpha.avi"), Path.Combine(mixed, "omega story.avi") })
+            File.WriteAllText(part, "video");
+        File.WriteAllLines(Path.Combine(heat, "heat.nfo"), new[] { "Genre: Crime", "Theatre Date: 1995", "Rating: 6.0/10" });
+        File.WriteAllText(Path.Combine(heat, "heat.movid"), "<movie_info><rating>8.3</rating></movie_info>");
+        List<string> sourceFolders = StateNavigator.Configuration.Video.SourceFolders;
+        sourceFolders.Add(folder);
+        MovieItem root;
+        try
+        {
+            root = MovieItem.BuildTreeAndAddInfo(MovieItem.GetMovieFileList(), "Movies");
+        }
+        finally
+        {
+            sourceFolders.Clear();
+        }
+
+        MovieItem movie = root.Children[0];
+        Assert.True(movie.IsFolderMovie);
+        Assert.Equal("8.3", movie.ImdbRating);
+        Assert.Equal("1995", movie.Year);
+        Assert.Equal("Crime", movie.Genre);
+        Assert.False(root.Children[1].IsFolderMovie);
+        Assert.Null(root.Children[1].ImdbRating);
+    }
+
+    [Fact]
     public void ImportedImdbListsAreSearched()
     {
         string imdb = StateNavigator.BaseDirectory + @"IMDB\";
