@@ -24,17 +24,7 @@ public class LibraryTreeTests
         string second = Path.Combine(folder, "second");
         MakeFiles(first, "top.avi", Path.Combine("Films", "part.avi"), Path.Combine("Films", "Old", "early.avi"), "notes.txt");
         MakeFiles(second, Path.Combine("Films", "Old", "late.mkv"), Path.Combine("Series", "pilot.avi"));
-        List<string> sourceFolders = StateNavigator.Configuration.Video.SourceFolders;
-        sourceFolders.AddRange(new[] { first, second });
-        MovieItem root;
-        try
-        {
-            root = MovieItem.BuildTreeAndAddInfo(MovieItem.GetMovieFileList(), "Movies");
-        }
-        finally
-        {
-            sourceFolders.Clear();
-        }
+        MovieItem root = MovieItem.BuildTreeAndAddInfo(TestSetup.ScanMovies(first, second), "Movies");
 
         Assert.Equal("Movies", root.Title);
         Assert.True(root.IsFolder);

@@ -13,17 +13,7 @@ public class MoviesTests
         File.WriteAllText(Path.Combine(folder, "fargo.avi"), "video");
         File.WriteAllLines(Path.Combine(folder, "fargo.nfo"), new[] { "Genre: Crime", "Theater Date: 1996", "Rating: 5.0/10" });
         File.WriteAllText(Path.Combine(folder, "fargo.movid"), "<movie_info><title>Fargo</title><rating>8.1</rating></movie_info>");
-        List<string> sourceFolders = StateNavigator.Configuration.Video.SourceFolders;
-        sourceFolders.Add(folder);
-        MovieItem movie;
-        try
-        {
-            movie = Assert.Single(MovieItem.GetMovieFileList());
-        }
-        finally
-        {
-            sourceFolders.Clear();
-        }
+        MovieItem movie = Assert.Single(TestSetup.ScanMovies(folder));
 
         Assert.Equal("Fargo", movie.Title);
         Assert.Equal("8.1", movie.ImdbRating);
@@ -43,17 +33,7 @@ public class MoviesTests
             File.WriteAllText(part, "video");
         File.WriteAllLines(Path.Combine(heat, "heat.nfo"), new[] { "Genre: Crime", "Theatre Date: 1995", "Rating: 6.0/10" });
         File.WriteAllText(Path.Combine(heat, "heat.movid"), "<movie_info><rating>8.3</rating></movie_info>");
-        List<string> sourceFolders = StateNavigator.Configuration.Video.SourceFolders;
-        sourceFolders.Add(folder);
-        MovieItem root;
-        try
-        {
-            root = MovieItem.BuildTreeAndAddInfo(MovieItem.GetMovieFileList(), "Movies");
-        }
-        finally
-        {
-            sourceFolders.Clear();
-        }
+        MovieItem root = MovieItem.BuildTreeAndAddInfo(TestSetup.ScanMovies(folder), "Movies");
 
         MovieItem movie = root.Children[0];
         Assert.True(movie.IsFolderMovie);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
 using MultiMediaCenter;
@@ -29,5 +30,22 @@ internal static class TestSetup
         string folder = Path.Combine(Path.GetTempPath(), "mmc-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         return folder;
+    }
+
+    /// <summary>
+    /// The Movies scan of the given source folders, through the program's own settings.
+    /// </summary>
+    internal static List<MovieItem> ScanMovies(params string[] sourceFolders)
+    {
+        List<string> configured = StateNavigator.Configuration.Video.SourceFolders;
+        configured.AddRange(sourceFolders);
+        try
+        {
+            return MovieItem.GetMovieFileList();
+        }
+        finally
+        {
+            configured.Clear();
+        }
     }
 }
