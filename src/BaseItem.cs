@@ -36,12 +36,12 @@ namespace MultiMediaCenter
             get
             {
                 // Gives the folder path below the source path without the leading separator; for
-                // example C:\\Media\\Films under C:\\Media gives "Films".
+                // example C:\\Media\\Films under C:\\Media or C:\\Media\\ gives "Films".
                 if (FolderName.Length <= SourcePath.Length)
                 {
                     return string.Empty;
                 }
-                string folderName = FolderName.Substring(SourcePath.Length + 1);
+                string folderName = FolderName.Substring(SourcePath.Length).TrimStart(Path.DirectorySeparatorChar);
                 return folderName;
             }
         }

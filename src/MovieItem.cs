@@ -285,7 +285,7 @@ namespace MultiMediaCenter
             get
             {
                 // return _posterFileName if set
-                if (_posterFileName != null)
+                if (!String.IsNullOrEmpty(_posterFileName))
                 {
                     return _posterFileName;
                 }
@@ -912,11 +912,12 @@ namespace MultiMediaCenter
 
                     if (doc.DocumentElement.SelectSingleNode("genres/genre") != null)
                     {
+                        // The .movid's genres replace any set earlier; each is prefixed "/", so the
+                        // Trim below removes the leading separator, e.g. "/Drama/Comedy" gives
+                        // "Drama/Comedy".
+                        movieItem.Genre = null;
                         foreach (XmlNode g in doc.DocumentElement.SelectNodes("genres/genre"))
                         {
-                            // Starts from any Genre already set and prefixes "/", so the Trim
-                            // below removes the leading separator, e.g. null + "/Drama" +
-                            // "/Comedy" gives "Drama/Comedy".
                             movieItem.Genre += "/" + g.InnerText.Trim();
                         }
                         movieItem.Genre = movieItem.Genre.Trim('/', ' ', ',');

@@ -374,8 +374,8 @@ namespace MultiMediaCenter
 
       //fade
       DoubleAnimation animFade = new DoubleAnimation(1.0, 0.1, TimeSpan.FromSeconds(animationTime));
-      ImageDesktop.BeginAnimation(OpacityProperty, animFade);
       animFade.Completed += new EventHandler(animFade_Completed);
+      ImageDesktop.BeginAnimation(OpacityProperty, animFade);
     }
 
     void animFade_Completed(object sender, EventArgs e)

@@ -287,6 +287,7 @@ namespace MultiMediaCenter
             mit = Utility.MakeMenuItem("Edit meta info");
             mit.Click += delegate
                         {
+                            _screensaverTimer.Stop();
                             StateNavigator.NavigateToMovieMetaInformation(SelectedMovieItem, RefreshPanelMovies);
                         };
             cm.Items.Add(mit);
@@ -294,6 +295,7 @@ namespace MultiMediaCenter
             mit = Utility.MakeMenuItem("Edit meta info for all active elements");
             mit.Click += delegate
                         {
+                            _screensaverTimer.Stop();
                             StateNavigator.NavigateToMovieMetaInformation(GetActiveMovieList(), RefreshPanelMovies);
                         };
             cm.Items.Add(mit);
@@ -362,6 +364,8 @@ namespace MultiMediaCenter
 
         private void StartScreenSaver(MovieItem root)
         {
+            _screensaverTimer.Stop();
+
             // Only items that have a cached poster take part in the screensaver.
             List<string> list = root.AsFileList().Where(i => !string.IsNullOrEmpty(i.PosterFileNameTemp)).Select(i => i.PosterFileNameTemp).ToList();
 
@@ -937,6 +941,7 @@ return _root;
             Button editMetaInfo = Utility.GetMMCButton("Edit meta info");
             editMetaInfo.Click += delegate
                                   {
+                                      _screensaverTimer.Stop();
                                       StateNavigator.NavigateToMovieMetaInformation(SelectedMovieItem,
                                                                                     RefreshPanelMovies);
                                   };
@@ -2512,6 +2517,7 @@ return _root;
         {
             _playlist.Children.Clear();
             ListBoxPlaylist.Items.Clear();
+            SavePlayList();
         }
 
         private void ButtonPlaylistShuffle_Click(object sender, RoutedEventArgs e)

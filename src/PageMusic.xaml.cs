@@ -132,7 +132,7 @@ namespace MultiMediaCenter
 					ShowMusicInformation();
 				}
 			}
-			else if (e.Button == MediaCenterButton.Enter || e.Button == MediaCenterButton.Space || e.Button == MediaCenterButton.Play)
+			else if (e.Button == MediaCenterButton.Enter || e.Button == MediaCenterButton.Space)
 			{
 				SelectedItemProcessEnter();
 			}
@@ -1199,7 +1199,7 @@ namespace MultiMediaCenter
 
 		private void ButtonSortByAlbum_Click(object sender, RoutedEventArgs e)
 		{
-			var resultList = from i in _root.AsFileList() orderby i.Album select i;
+			var resultList = from i in _root.AsFileList() where i.IsFile orderby i.Album select i;
 			MusicItem musicItem = MakeMusicRoot("by Album");
 
 			foreach (var item in resultList)
@@ -1211,7 +1211,7 @@ namespace MultiMediaCenter
 
 		private void ButtonSortByArtist_Click(object sender, RoutedEventArgs e)
 		{
-			var resultList = from i in _root.AsFileList() orderby i.Artist select i;
+			var resultList = from i in _root.AsFileList() where i.IsFile orderby i.Artist select i;
 			MusicItem musicItem = MakeMusicRoot("by Artist");
 
 			foreach (var item in resultList)
@@ -1223,7 +1223,7 @@ namespace MultiMediaCenter
 
 		private void ButtonSortByGenre_Click(object sender, RoutedEventArgs e)
 		{
-			var resultList = from i in _root.AsFileList() orderby i.Genre select i;
+			var resultList = from i in _root.AsFileList() where i.IsFile orderby i.Genre select i;
 			MusicItem musicItem = MakeMusicRoot("by Genre");
 
 			foreach (var item in resultList)
@@ -1235,7 +1235,7 @@ namespace MultiMediaCenter
 
 		private void ButtonSortByTitle_Click(object sender, RoutedEventArgs e)
 		{
-			var resultList = from i in _root.AsFileList() orderby i.Title select i;
+			var resultList = from i in _root.AsFileList() where i.IsFile orderby i.Title select i;
 			MusicItem musicItem = MakeMusicRoot("by Title");
 
 			foreach (var item in resultList)
@@ -1248,7 +1248,7 @@ namespace MultiMediaCenter
 		private void ButtonSortByYear_Click(object sender, RoutedEventArgs e)
 		{
 			// Undated items sort as year 0, so the "N/A" group comes before the real years.
-			var resultList = from i in _root.AsFileList() orderby (i.Date == null ? 0 : i.Date.Value.Year) select i;
+			var resultList = from i in _root.AsFileList() where i.IsFile orderby (i.Date == null ? 0 : i.Date.Value.Year) select i;
 			MusicItem musicItem = MakeMusicRoot("by Year");
 
 			foreach (var item in resultList)
@@ -1484,6 +1484,7 @@ namespace MultiMediaCenter
 		{
 			_playlist.Children.Clear();
 			ListBoxPlaylist.Items.Clear();
+			SavePlayList();
 		}
 
 		private void ButtonPlaylistShuffle_Click(object sender, RoutedEventArgs e)

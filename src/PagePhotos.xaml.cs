@@ -441,10 +441,10 @@ namespace MultiMediaCenter
           GradientSlideUpLeft(90, newImage, timeSpan);
           break;
         case PhotoConfigurationTransition.FadeDown:
-          GradientSlideDownRight(270, newImage, timeSpan);
+          GradientSlideDownRight(90, newImage, timeSpan);
           break;
         case PhotoConfigurationTransition.FadeRight:
-          GradientSlideDownRight(180, newImage, timeSpan);
+          GradientSlideDownRight(0, newImage, timeSpan);
           break;
         case PhotoConfigurationTransition.Random:
           var names = Enum.GetNames(typeof(PhotoConfigurationTransition));
@@ -529,7 +529,7 @@ namespace MultiMediaCenter
 
     void ScrollUp(Image oldImage, Image newImage, TimeSpan timeSpan)
     {
-      var fromValue = new Thickness(0, 0, 0, this.ActualHeight * 2);
+      var fromValue = new Thickness(0, 0, 0, -this.ActualHeight * 2);
       Scroll(fromValue, newImage, timeSpan);
     }
 
@@ -581,6 +581,8 @@ namespace MultiMediaCenter
       animation.To = 0;
       animation.Duration = System.TimeSpan.FromSeconds(0.4);
       animation.Completed += TransitionCompletedHidePhotoBack;
+      // Hidden again, as it would otherwise take every click at opacity 0.
+      animation.Completed += delegate { RectangleImageForegroundWhite.Visibility = Visibility.Hidden; };
       RectangleImageForegroundWhite.BeginAnimation(UIElement.OpacityProperty, animation);
     }
 
@@ -784,6 +786,7 @@ namespace MultiMediaCenter
 
     private void StartScreenSaver()
     {
+      _screensaverTimer.Stop();
       // Only file paths are passed on. _root must already be loaded, since a null root would fail
       // here.
       var fileList = (from item in _root.AsFileList() where item.IsFile select item.FileName).ToList();

@@ -728,6 +728,7 @@ namespace MultiMediaCenter
                     {
                         mediaPlayer.Source = new Uri(file);
                         mediaPlayer.Play();
+                        LoadSubtitleVia(file);
 
                         ShowTitle("Next track");
                     }
@@ -747,6 +748,7 @@ namespace MultiMediaCenter
                         {
                             mediaPlayer.Source = new Uri(file);
                             mediaPlayer.Play();
+                            LoadSubtitleVia(file);
 
                             ShowTitle("Previous track");
                         }

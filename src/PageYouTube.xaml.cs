@@ -385,7 +385,8 @@ namespace MultiMediaCenter
         // addition after the loop adds nothing.
         int readLength = readStream.Read(buffer, 0, len);    // do an initial read
 
-        while (readLength > 0)
+        // A stopped download ends the copy at the next buffer.
+        while (readLength > 0 && !_worker.CancellationPending)
         {
           dataLen += readLength;
           writeStream.Write(buffer, 0, readLength);
@@ -425,8 +426,9 @@ namespace MultiMediaCenter
       Stream stream = _downloadingItem.GetStream(true);
       long bytesDownloaded = ReadWriteStream(stream, fileStream);
       // Fewer than 2048 bytes written means the first stream gave no usable video, so the download
-      // is redone with GetStream(false) into an .lfv file. The short .mp4 file stays on disk.
-      if (bytesDownloaded < 2048)
+      // is redone with GetStream(false) into an .lfv file. The short .mp4 file stays on disk. A
+      // stopped download is not tried again and is marked cancelled.
+      if (bytesDownloaded < 2048 && !_worker.CancellationPending)
       {
         _downloadingItem.FileName = YouTubeItem.DownloadFolder + "\\" + Utility.StripIllegalCharactersFromFileName(_downloadingItem.Title) + ".lfv";
 
@@ -438,6 +440,7 @@ namespace MultiMediaCenter
         stream = _downloadingItem.GetStream(false);
         bytesDownloaded = ReadWriteStream(stream, fileStream);
       }
+      e.Cancel = _worker.CancellationPending;
     }
 
     private void DownloadYouTubeVideo(YouTubeItem item)
@@ -498,7 +501,21 @@ namespace MultiMediaCenter
     {
       LabelDownloadProgress.Content = "Download of " + _downloadingItem.ShortTitle + " completed";
 
-      if (File.Exists(_downloadingItem.FileName))
+      if (e.Cancelled)
+      {
+        // A stopped download is recorded nowhere: its part file goes, and the queue stops.
+        LabelDownloadProgress.Content = "Download stopped";
+        try
+        {
+          File.Delete(_downloadingItem.FileName);
+        }
+        catch (Exception)
+        { }
+        _worker = null;
+        _downloadingItem = null;
+        StackPanelDownloadProgress.BeginAnimation(OpacityProperty, new DoubleAnimation(.0, TimeSpan.FromSeconds(1)));
+      }
+      else if (File.Exists(_downloadingItem.FileName))
       {
         // The thumbnail is saved as a .jpg next to the video, with the same base name.
         _downloadingItem.ThumbnailImageFile = System.IO.Path.GetDirectoryName(_downloadingItem.FileName) + @"\" + System.IO.Path.GetFileNameWithoutExtension(_downloadingItem.FileName) + ".jpg";
@@ -543,7 +560,10 @@ namespace MultiMediaCenter
     {
       if (item != null)
       {
-        if (StateNavigator.Configuration.YouTube.UseMp4StreamIfAvailable)
+        // The screensaver must not start over the player.
+        _screensaverTimer.Stop();
+        // A folder steps into its first child before the player is chosen.
+        if (item.IsFolder || StateNavigator.Configuration.YouTube.UseMp4StreamIfAvailable)
         {
           if (item.IsFolder)
           {
@@ -685,9 +705,14 @@ namespace MultiMediaCenter
         }
         else if (_repeatWhenDone && _playlistMode == PlaylistMode.Play)
         {
-          // True is returned only when the list should repeat in Play mode. Every other path also
-          // clears both finish flags.
-          return true;
+          // The list starts again: the index goes before the first entry and the one-second timer
+          // advances it, as for the next entry. Every other path clears both finish flags.
+          _playlistIndex = -1;
+          _playlistTimer = new System.Windows.Forms.Timer();
+          _playlistTimer.Tick += PlaylistTimer_Tick;
+          _playlistTimer.Interval = 1000;
+          _playlistTimer.Start();
+          return false;
         }
       }
       _shutdownWhenDone = false;
@@ -817,7 +842,9 @@ namespace MultiMediaCenter
 
     private void StartScreenSaver()
     {
-      var itemsToScreensaver = _root.AsFileList().Where(i => i.IsFile).Select(i => i.ThumbnailImageFile).ToList();
+      _screensaverTimer.Stop();
+      // Only thumbnails that were written take part in the screensaver.
+      var itemsToScreensaver = _root.AsFileList().Where(i => i.IsFile && File.Exists(i.ThumbnailImageFile)).Select(i => i.ThumbnailImageFile).ToList();
       StateNavigator.NavigateToScreensaver(itemsToScreensaver);
     }
 
@@ -1457,13 +1484,9 @@ namespace MultiMediaCenter
       {
         if (ListBoxPlaylist.SelectedItem != null)
         {
-          var playlist = new YouTubeItem() { Title = "Playlist", FolderName = ".", Children = new List<YouTubeItem>() };
-          // A double click plays from the selected entry to the end of the list.
-          for (var i = ListBoxPlaylist.SelectedIndex; i < ListBoxPlaylist.Items.Count; i++) 
-          {
-            playlist.Children.Add((YouTubeItem)((ListBoxItem)ListBoxPlaylist.Items[i]).Tag);
-          }
-          PlayYouTubeVideo(playlist, true);
+          // A double click plays the list on from the selected entry.
+          _playlistIndex = ListBoxPlaylist.SelectedIndex;
+          PlayYouTubeVideo(_playlist.Children[_playlistIndex], true);
         }
         else
         {
@@ -1517,6 +1540,7 @@ namespace MultiMediaCenter
         _playlist.Children.Clear();
       }
       ListBoxPlaylist.Items.Clear();
+      SavePlayList();
     }
 
     private void ButtonPlaylistShuffle_Click(object sender, RoutedEventArgs e)
@@ -1739,6 +1763,15 @@ namespace MultiMediaCenter
         _root = new YouTubeItem("Search: " + search) { Children = YouTubeItem.LoadVideosBySearch(search, _searchIndex + 1) };
         InitializeNavigation();
         HideYouTubePopupCommands();
+        ButtonSearchPrevious25.Visibility = Visibility.Visible;
+        if (_root.Children.Count == 25)
+        {
+          ButtonSearchNext25.Visibility = Visibility.Visible;
+        }
+        else
+        {
+          ButtonSearchNext25.Visibility = Visibility.Collapsed;
+        }
       }
     }
 

@@ -162,9 +162,9 @@ namespace MultiMediaCenter
           PhotoMetadata metadata = new PhotoMetadata(frame.Metadata as BitmapMetadata);
           if (metadata != null)
           {
-            this.ExposureTime = metadata.ExposureTime.Value;
-            this.IsoSpeed = (decimal)metadata.IsoSpeed.Value;
-            this.LensAperture = metadata.LensAperture.Value;
+            this.ExposureTime = metadata.ExposureTime;
+            this.IsoSpeed = metadata.IsoSpeed;
+            this.LensAperture = metadata.LensAperture;
             this.CreationSoftware = metadata.CreationSoftware;
 
             if (metadata.DateImageTaken != null)
@@ -172,7 +172,7 @@ namespace MultiMediaCenter
               this.DateTaken = metadata.DateImageTaken.Value;
             }
             
-            this.Orientation = metadata.Orientation.Value.ToString();
+            this.Orientation = metadata.Orientation?.ToString();
             if (this.Width == 0 && metadata.Width != null)
             {
               this.Width = (int)metadata.Width;

@@ -24,7 +24,8 @@ public class LibraryTreeTests
         string second = Path.Combine(folder, "second");
         MakeFiles(first, "top.avi", Path.Combine("Films", "part.avi"), Path.Combine("Films", "Old", "early.avi"), "notes.txt");
         MakeFiles(second, Path.Combine("Films", "Old", "late.mkv"), Path.Combine("Series", "pilot.avi"));
-        MovieItem root = MovieItem.BuildTreeAndAddInfo(TestSetup.ScanMovies(first, second), "Movies");
+        // The second source folder is given as the folder picker gives a drive root, with its separator.
+        MovieItem root = MovieItem.BuildTreeAndAddInfo(TestSetup.ScanMovies(first, second + Path.DirectorySeparatorChar), "Movies");
 
         Assert.Equal("Movies", root.Title);
         Assert.True(root.IsFolder);

@@ -12,13 +12,17 @@ public class MoviesTests
         string folder = TestSetup.MakeTempFolder();
         File.WriteAllText(Path.Combine(folder, "fargo.avi"), "video");
         File.WriteAllLines(Path.Combine(folder, "fargo.nfo"), new[] { "Genre: Crime", "Theater Date: 1996", "Rating: 5.0/10" });
-        File.WriteAllText(Path.Combine(folder, "fargo.movid"), "<movie_info><title>Fargo</title><rating>8.1</rating></movie_info>");
+        File.WriteAllText(Path.Combine(folder, "fargo.movid"), "<movie_info><title>Fargo</title><rating>8.1</rating><genres><genre>Thriller</genre></genres></movie_info>");
         MovieItem movie = Assert.Single(TestSetup.ScanMovies(folder));
 
         Assert.Equal("Fargo", movie.Title);
         Assert.Equal("8.1", movie.ImdbRating);
         Assert.Equal("1996", movie.Year);
-        Assert.Equal("Crime", movie.Genre);
+        Assert.Equal("Thriller", movie.Genre);
+        // The cache gives back an empty poster name; a poster put beside the movie later is found.
+        movie.PosterFileName = "";
+        File.WriteAllText(Path.Combine(folder, "fargo.jpg"), "poster");
+        Assert.Equal(Path.Combine(folder, "fargo.jpg"), movie.PosterFileName);
     }
 
     [Fact]
