@@ -88,7 +88,6 @@ namespace MultiMediaCenter
 
         private void ScreensaverTimer_Tick(object sender, EventArgs e)
         {
-            _screensaverTimer.Stop();
             StartScreenSaver(_root);
         }
         #endregion Constructors

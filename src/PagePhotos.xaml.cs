@@ -74,7 +74,6 @@ namespace MultiMediaCenter
 
     void ScreenSaverTimer_Tick(object sender, EventArgs e)
     {
-      _screensaverTimer.Stop();
       StartScreenSaver();
     }
 

@@ -60,7 +60,6 @@ namespace MultiMediaCenter
 
     private void ScreenSaverTimer_Tick(object sender, EventArgs e)
     {
-      _screensaverTimer.Stop();
       StartScreenSaver();
     }
 
