@@ -81,13 +81,13 @@ namespace MultiMediaCenter
 
                 ThicknessAnimation thickAnim = new ThicknessAnimation(GetThickness(_step), TimeSpan.FromMilliseconds(_millisecs));
                 thickAnim.Completed += RepeatCompleted;
-                _grid.BeginAnimation(Grid.MarginProperty, thickAnim);
 
                 // The caller's handler is attached only to the fourth and last swing, so it fires
-                // once when the bounce ends. The last swing still ends 1.25 off the target, not
-                // exactly on it.
+                // once when the bounce ends; it is attached before BeginAnimation makes the clock.
+                // The last swing still ends 1.25 off the target, not exactly on it.
                 if (_repeatCount == 0 && _postEvent != null)
                     thickAnim.Completed += _postEvent;
+                _grid.BeginAnimation(Grid.MarginProperty, thickAnim);
             }
         }
 
@@ -103,10 +103,10 @@ namespace MultiMediaCenter
 
                 ThicknessAnimation thickAnim = new ThicknessAnimation(GetThickness(_step), TimeSpan.FromMilliseconds(_millisecs));
                 thickAnim.Completed += ImageRepeatCompleted;
-                _image.BeginAnimation(Grid.MarginProperty, thickAnim);
 
                 if (_repeatCount == 0 && _postEvent != null)
                     thickAnim.Completed += _postEvent;
+                _image.BeginAnimation(Grid.MarginProperty, thickAnim);
             }
         }
 	}

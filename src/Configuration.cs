@@ -61,10 +61,11 @@ namespace MultiMediaCenter
                 try
                 {
 
-                    TextReader textReader = new StreamReader(StateNavigator.BaseDirectory + "Config.xml");
-                    XmlSerializer ser = new XmlSerializer(typeof(Configuration));
-                    configuration = (Configuration)ser.Deserialize(textReader);
-                    textReader.Close();
+                    using (TextReader textReader = new StreamReader(StateNavigator.BaseDirectory + "Config.xml"))
+                    {
+                        XmlSerializer ser = new XmlSerializer(typeof(Configuration));
+                        configuration = (Configuration)ser.Deserialize(textReader);
+                    }
                     // A file missing a section element leaves that property null, so each one is
                     // refilled with its defaults.
                     if(configuration.MainMenu == null)

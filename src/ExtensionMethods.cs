@@ -14,9 +14,10 @@ namespace MultiMediaCenter
             // and the element isn't unloaded/reloaded. )
             element.Loaded -= new RoutedEventHandler( TryFocus );
 
-            // Focusable is checked at call time; when false, Focus() is deferred to Loaded, where
-            // TryFocus checks again and does nothing if the element still can't take focus.
-            if ( element.Focusable )
+            // Focus() is called at once only on a loaded, focusable element; otherwise it is
+            // deferred to Loaded, where TryFocus checks again and does nothing if the element
+            // still can't take focus.
+            if ( element.IsLoaded && element.Focusable )
                 element.Focus();
             else
                 element.Loaded += new RoutedEventHandler( TryFocus );

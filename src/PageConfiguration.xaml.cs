@@ -697,8 +697,18 @@ namespace MultiMediaCenter
         return;
       }
 
-      // Subfolders are listed sorted by full path.
-      var folders = Directory.GetDirectories(folder).Cast<string>().OrderBy(s => s);
+      // Subfolders are listed sorted by full path; a folder that can't be read, such as a
+      // protected one or a drive that went away, leaves the list as it is.
+      string[] directories;
+      try
+      {
+        directories = Directory.GetDirectories(folder);
+      }
+      catch (Exception ex) when (ex is UnauthorizedAccessException || ex is IOException)
+      {
+        return;
+      }
+      var folders = directories.Cast<string>().OrderBy(s => s);
       ListBoxChooseFolderDrives.Items.Clear();
 
       // Directory.GetParent returns null for a drive root. Its ".." then gets an empty Tag, which

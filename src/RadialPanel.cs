@@ -22,9 +22,9 @@ namespace MultiMediaCenter
         private Duration _animationSpeed = TimeSpan.FromSeconds(0.4);
         private bool _isAnimating = false;
         /// <summary>
-        /// Requests made during an animation; popped last-in first-out when it completes.
+        /// Requests made during an animation; run first-in first-out when it completes.
         /// </summary>
-        Stack<char> _moves = new Stack<char>();
+        Queue<char> _moves = new Queue<char>();
 
 
         public event EventHandler NavigationCompleted;
@@ -59,7 +59,7 @@ namespace MultiMediaCenter
             // Queued while animating so a running layout pass is not restarted.
             if (_isAnimating)
             {
-                _moves.Push('L');
+                _moves.Enqueue('L');
                 return;
             }
             _direction = Direction.Left;
@@ -96,7 +96,7 @@ namespace MultiMediaCenter
             {
                 if (_isAnimating)
                 {
-                    _moves.Push('U');
+                    _moves.Enqueue('U');
                     return;
                 }
                 MoveDirectlyToSelectedElement(((Children[midPoint] as Grid).Children[0] as Image));
@@ -113,7 +113,7 @@ namespace MultiMediaCenter
             {
                 if (_isAnimating)
                 {
-                    _moves.Push('D');
+                    _moves.Enqueue('D');
                     return;
                 }
                 MoveDirectlyToSelectedElement(((Children[midPoint] as Grid).Children[0] as Image));
@@ -130,7 +130,7 @@ namespace MultiMediaCenter
 
             if (_isAnimating)
             {
-                _moves.Push('R');
+                _moves.Enqueue('R');
                 return;
             }
             _direction = Direction.Right;
@@ -156,8 +156,9 @@ namespace MultiMediaCenter
         protected override Size ArrangeOverride(Size finalSize)
         {
             // Skipped while animating, so layout passes during a move do not restart animations;
-            // cleared by anim_Completed.
-            if (!_isAnimating)
+            // cleared by anim_Completed. With no children no animation would clear it, so the
+            // pass is skipped.
+            if (!_isAnimating && InternalChildren.Count > 0)
             {
                 _isAnimating = true;
                 // Example: a 900x600 area gives radius 200.
@@ -252,15 +253,14 @@ namespace MultiMediaCenter
         }
 
         /// <summary>
-        /// Runs the next queued move, or raises NavigationCompleted when none remain; that throws
-        /// if no handler is attached.
+        /// Runs the next queued move, or raises NavigationCompleted when none remain.
         /// </summary>
         void anim_Completed(object sender, EventArgs e)
         {
             _isAnimating = false;
             if (_moves.Count > 0)
             {
-                switch (_moves.Pop())
+                switch (_moves.Dequeue())
                 {
                     case 'L':
                         MoveLeft(); break;
@@ -274,7 +274,7 @@ namespace MultiMediaCenter
             }
             else
             {
-                this.NavigationCompleted(this, new EventArgs());
+                this.NavigationCompleted?.Invoke(this, new EventArgs());
             }
         }
 
@@ -303,7 +303,9 @@ namespace MultiMediaCenter
             PathGeometry animationPath = new PathGeometry();
             PathFigure pFigure = new PathFigure();
             Point position = new Point(0, 0);
-            pFigure.StartPoint = new Point(childRadius, childRadius);
+            pFigure.StartPoint = new Point(
+                                 Math.Cos((oldAngle) * Math.PI / 180.0) * childRadius + addWidth,
+                                 (-Math.Sin((oldAngle) * Math.PI / 180.0) * childRadius) + addHeight);
             // The loop stops within one degree of the target; the final exact point is added after
             // it.
             while (Math.Abs(oldAngle - newAngle) > 1)

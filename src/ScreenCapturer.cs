@@ -51,6 +51,14 @@ namespace MultiMediaCenter
            System.IntPtr lpInitData);
 
         /// <summary>
+        /// DeleteDC
+        /// </summary>
+        /// <param name="hdc">IntPtr</param>
+        /// <returns>bool</returns>
+        [DllImport("gdi32.dll")]
+        public static extern bool DeleteDC(System.IntPtr hdc);
+
+        /// <summary>
         /// Get screenshot of desktop
         /// </summary>
         /// <returns>image</returns>
@@ -59,14 +67,14 @@ namespace MultiMediaCenter
             // Only the primary screen is captured, at its bounds size. Other monitors are not
             // included.
             int width, height;
-            System.IntPtr intPtrDesk, intPtrBitmap;
+            System.IntPtr intPtrDC, intPtrDesk, intPtrBitmap;
 
             width = Screen.PrimaryScreen.Bounds.Width;
             height = Screen.PrimaryScreen.Bounds.Height;
 
-            // The desktop DC, both Graphics objects and the bitmap are never disposed here.
-            intPtrDesk = CreateDC("DISPLAY", null, null, System.IntPtr.Zero);
-            Graphics g1 = Graphics.FromHdc(intPtrDesk);
+            // The desktop DC, both Graphics objects and the bitmap are released once converted.
+            intPtrDC = CreateDC("DISPLAY", null, null, System.IntPtr.Zero);
+            Graphics g1 = Graphics.FromHdc(intPtrDC);
             // Graphics.FromHdc and GetHdc must be paired in this order. ReleaseHdc must run before
             // the bitmap is converted, or GDI+ still holds the bitmap's DC.
             Bitmap MyBitmap = new Bitmap(width, height, g1);
@@ -83,8 +91,13 @@ namespace MultiMediaCenter
 
             g1.ReleaseHdc(intPtrDesk);
             g2.ReleaseHdc(intPtrBitmap);
+            g2.Dispose();
+            g1.Dispose();
+            DeleteDC(intPtrDC);
 
-            return Utility.ConvertBitmapToBitmapImage(MyBitmap);
+            BitmapImage result = Utility.ConvertBitmapToBitmapImage(MyBitmap);
+            MyBitmap.Dispose();
+            return result;
         }
     }
 }

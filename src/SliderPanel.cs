@@ -66,7 +66,7 @@ namespace MultiMediaCenter
 
         /// <summary>
         /// System.Timers.Timer raises Elapsed on a thread-pool thread, not the UI thread, so these
-        /// handlers only touch plain fields.
+        /// handlers only touch plain fields; the speed-up is changed under a lock on its timer.
         /// </summary>
         Timer _speedUpAnimationTimer = new Timer(500);
         Timer _AnimationCompletedTimer = new Timer();
@@ -84,12 +84,15 @@ namespace MultiMediaCenter
         /// </summary>
         private void SpeedUpAnimationTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            if (_speedUpAnimationMilliseconds > SpeedUpStep)
-                _speedUpAnimationMilliseconds -= SpeedUpStep;
-            else
+            lock (_speedUpAnimationTimer)
             {
-                _speedUpAnimationMilliseconds = 0;
-                _speedUpAnimationTimer.Stop();
+                if (_speedUpAnimationMilliseconds > SpeedUpStep)
+                    _speedUpAnimationMilliseconds -= SpeedUpStep;
+                else
+                {
+                    _speedUpAnimationMilliseconds = 0;
+                    _speedUpAnimationTimer.Stop();
+                }
             }
         }
 
@@ -100,10 +103,13 @@ namespace MultiMediaCenter
         /// </summary>
         private void StartSpeedUpAnimationTimer()
         {
-            if (_speedUpAnimationMilliseconds + SpeedUpStep < AnimationMilliseconds)
-                _speedUpAnimationMilliseconds += SpeedUpStep;
-            if (!_speedUpAnimationTimer.Enabled)    //Don't start it if it's already running
-                _speedUpAnimationTimer.Start();
+            lock (_speedUpAnimationTimer)
+            {
+                if (_speedUpAnimationMilliseconds + SpeedUpStep < AnimationMilliseconds)
+                    _speedUpAnimationMilliseconds += SpeedUpStep;
+                if (!_speedUpAnimationTimer.Enabled)    //Don't start it if it's already running
+                    _speedUpAnimationTimer.Start();
+            }
         }
 
         #region Events
@@ -537,8 +543,10 @@ namespace MultiMediaCenter
                     scale = selectedScaleX;
 
                 // Normalises each child to the GapForSingles slot width before applying its
-                // relative scale, so items of any width take comparable space.
-                scale = scale * (GapForSingles / child.DesiredSize.Width);
+                // relative scale, so items of any width take comparable space; a child with no
+                // width yet keeps its relative scale.
+                if (child.DesiredSize.Width > 0)
+                    scale = scale * (GapForSingles / child.DesiredSize.Width);
 
                 if (Children.Count == 1)
                     xPos = _ourSize.Width / 2 - selected.DesiredSize.Width * scale / 2;
@@ -612,10 +620,11 @@ namespace MultiMediaCenter
             animation.DecelerationRatio = 0.7;
 
             // Animations are not watched for completion. Instead a timer with the same duration
-            // clears _animating, and Elapsed is subscribed again on every last animation.
+            // clears _animating; Elapsed is unsubscribed first, so the handler is attached once.
             if (isLastAnimation == true)
             {
                 _AnimationCompletedTimer.Interval = duration;
+                _AnimationCompletedTimer.Elapsed -= new ElapsedEventHandler(_AnimationCompletedTimer_Elapsed);
                 _AnimationCompletedTimer.Elapsed += new ElapsedEventHandler(_AnimationCompletedTimer_Elapsed);
                 _AnimationCompletedTimer.Start();
             }

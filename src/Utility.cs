@@ -25,6 +25,10 @@ namespace MultiMediaCenter
     [DllImport("kernel32.dll", ExactSpelling = true)]
     internal static extern IntPtr GetCurrentProcess();
 
+    // Wrapper function for kernel32.dll/CloseHandle function.
+    [DllImport("kernel32.dll", SetLastError = true, ExactSpelling = true)]
+    internal static extern bool CloseHandle(IntPtr handle);
+
     // Wrapper function for advapi32.dll/OpenProcessToken function.
     [DllImport("advapi32.dll", SetLastError = true, ExactSpelling = true)]
     internal static extern bool OpenProcessToken(IntPtr h, int acc, ref IntPtr phtok);
@@ -69,8 +73,8 @@ namespace MultiMediaCenter
 
     /// <summary>
     /// ExitWindowsEx needs the shutdown privilege enabled in this process token first. No return
-    /// value here is checked, so a failure at any step is silent, and the token handle is never
-    /// closed.
+    /// value here is checked, so a failure at any step is silent; the token handle is closed at
+    /// the end.
     /// </summary>
     private static void DoExitWin(int flg)
     {
@@ -88,6 +92,7 @@ namespace MultiMediaCenter
       AdjustTokenPrivileges(htok, false, ref tp, 0, IntPtr.Zero, IntPtr.Zero);
 
       ExitWindowsEx(flg, 0);
+      CloseHandle(htok);
     }
 
     /// <summary>
@@ -364,14 +369,15 @@ namespace MultiMediaCenter
         newHeight = maxHeight;
       }
 
-      // The thumbnail is created before the source is disposed. The stream and the new image are
-      // never disposed.
+      // The thumbnail is created before the source and its stream are disposed.
       var newImage = fullSizeImage.GetThumbnailImage(newWidth, newHeight, null, IntPtr.Zero);
       fullSizeImage.Dispose();
       fullSizeImage = null;
+      stream.Dispose();
 
       // Save resized picture
-      newImage.Save(newFile);
+      using (newImage)
+        newImage.Save(newFile);
     }
 
     /// <summary>
@@ -423,21 +429,19 @@ namespace MultiMediaCenter
 
     /// <summary>
     /// The response is decoded with the given encoding, whatever charset the server declares. Any
-    /// HTTP or network error is thrown to the caller, and the reader and response are then left
-    /// unclosed.
+    /// HTTP or network error is thrown to the caller; the reader and response are closed either
+    /// way.
     /// </summary>
     public static string LoadUrlAsText(string url, System.Text.Encoding encoding)
     {
       var desktopRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
-      var desktopResponse = (System.Net.HttpWebResponse)desktopRequest.GetResponse();
-      System.IO.StreamReader desktopReader = new System.IO.StreamReader(desktopResponse.GetResponseStream(), encoding);
+      using (var desktopResponse = (System.Net.HttpWebResponse)desktopRequest.GetResponse())
+      using (System.IO.StreamReader desktopReader = new System.IO.StreamReader(desktopResponse.GetResponseStream(), encoding))
+      {
+        var result = desktopReader.ReadToEnd();
 
-      var result = desktopReader.ReadToEnd();
-
-      desktopReader.Close();
-      desktopResponse.Close();
-
-      return result;
+        return result;
+      }
     }
 
     public static string StripIllegalCharactersFromFileName(string fileName)

@@ -59,4 +59,22 @@ public class ConfigurationTests
             TestSetup.CopyShippedConfiguration();
         }
     }
+
+    [Fact]
+    public void AMalformedSettingsFileGivesTheDefaultsAndIsLeftFree()
+    {
+        string file = StateNavigator.BaseDirectory + "Config.xml";
+        try
+        {
+            File.WriteAllText(file, "<Configuration><Skin>");
+            Configuration configuration = Configuration.GetConfiguration();
+
+            Assert.Equal(new[] { ".jpg" }, configuration.Photos.FileTypes);
+            File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+        }
+        finally
+        {
+            TestSetup.CopyShippedConfiguration();
+        }
+    }
 }
