@@ -98,12 +98,14 @@ namespace MultiMediaCenter
                 if (File.Exists(path1))
                     return path1;
 
-                RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\VideoLAN\VLC");
-                if (key != null && key.GetValue("") != null)
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\VideoLAN\VLC"))
                 {
-                    path1 = key.GetValue("").ToString();
-                    if (File.Exists(path1))
-                        return path1;
+                    if (key != null && key.GetValue("") != null)
+                    {
+                        path1 = key.GetValue("").ToString();
+                        if (File.Exists(path1))
+                            return path1;
+                    }
                 }
                 return string.Empty;
             }
@@ -119,21 +121,23 @@ namespace MultiMediaCenter
 
                 // The open command value holds a quoted exe path plus arguments, so only the
                 // quoted exe part is kept.
-                RegistryKey key = Registry.ClassesRoot.OpenSubKey(@"Applications\zplayer.exe\shell\open\command");
-                if (key != null && key.GetValue("") != null)
+                using (RegistryKey key = Registry.ClassesRoot.OpenSubKey(@"Applications\zplayer.exe\shell\open\command"))
                 {
-                    path1 = key.GetValue("").ToString();
-                    if (path1.Contains(".exe") && path1.Contains("\""))
+                    if (key != null && key.GetValue("") != null)
                     {
-                        // Example: "\"C:\\ZP\\zplayer.exe\" \"%1\"" gives start 1 and end just
-                        // past the last .exe, yielding C:\ZP\zplayer.exe.
-                        int start = path1.IndexOf("\"") + 1;
-                        int end = path1.LastIndexOf(".exe") + 4;
-                        if (end > start)
+                        path1 = key.GetValue("").ToString();
+                        if (path1.Contains(".exe") && path1.Contains("\""))
                         {
-                            path1 = path1.Substring(start, end - start);
-                            if (File.Exists(path1))
-                                return path1;
+                            // Example: "\"C:\\ZP\\zplayer.exe\" \"%1\"" gives start 1 and end just
+                            // past the last .exe, yielding C:\ZP\zplayer.exe.
+                            int start = path1.IndexOf("\"") + 1;
+                            int end = path1.LastIndexOf(".exe") + 4;
+                            if (end > start)
+                            {
+                                path1 = path1.Substring(start, end - start);
+                                if (File.Exists(path1))
+                                    return path1;
+                            }
                         }
                     }
                 }
@@ -157,12 +161,14 @@ namespace MultiMediaCenter
                 if (File.Exists(path1))
                     return path1;
 
-                RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Gabest\Media Player Classic");
-                if (key != null && key.GetValue("ExePath") != null)
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Gabest\Media Player Classic"))
                 {
-                    path1 = key.GetValue("ExePath").ToString();
-                    if (File.Exists(path1))
-                        return path1;
+                    if (key != null && key.GetValue("ExePath") != null)
+                    {
+                        path1 = key.GetValue("ExePath").ToString();
+                        if (File.Exists(path1))
+                            return path1;
+                    }
                 }
 
                 return string.Empty;
@@ -184,28 +190,34 @@ namespace MultiMediaCenter
                 if (File.Exists(path1))
                     return path1;
 
-                RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\Cyberlink\PowerDVD");
-                if (key != null && key.GetValue("InstallDir") != null)
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\Cyberlink\PowerDVD"))
                 {
-                    path1 = key.GetValue("InstallDir").ToString() + @"\PowerDVD.exe";
-                    if (File.Exists(path1))
-                        return path1;
+                    if (key != null && key.GetValue("InstallDir") != null)
+                    {
+                        path1 = key.GetValue("InstallDir").ToString() + @"\PowerDVD.exe";
+                        if (File.Exists(path1))
+                            return path1;
+                    }
                 }
 
-                key = Registry.LocalMachine.OpenSubKey(@"Software\Cyberlink\PowerDVD8");
-                if (key != null && key.GetValue("InstallPath") != null)
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\Cyberlink\PowerDVD8"))
                 {
-                    path1 = key.GetValue("InstallPath").ToString() + @"\PowerDVD8.exe";
-                    if (File.Exists(path1))
-                        return path1;
+                    if (key != null && key.GetValue("InstallPath") != null)
+                    {
+                        path1 = key.GetValue("InstallPath").ToString() + @"\PowerDVD8.exe";
+                        if (File.Exists(path1))
+                            return path1;
+                    }
                 }
 
-                key = Registry.LocalMachine.OpenSubKey(@"Software\Cyberlink\PowerDVD9");
-                if (key != null && key.GetValue("InstallPath") != null)
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\Cyberlink\PowerDVD9"))
                 {
-                    path1 = key.GetValue("InstallPath").ToString() + @"\PowerDVD9.exe";
-                    if (File.Exists(path1))
-                        return path1;
+                    if (key != null && key.GetValue("InstallPath") != null)
+                    {
+                        path1 = key.GetValue("InstallPath").ToString() + @"\PowerDVD9.exe";
+                        if (File.Exists(path1))
+                            return path1;
+                    }
                 }
 
                 return string.Empty;
@@ -323,14 +335,15 @@ namespace MultiMediaCenter
             }
 
             StringBuilder entries = new StringBuilder();
+            bool isXml = body != M3uBody;
             foreach (string fileName in fileNames)
             {
-                // File names go in unescaped, so characters like & or < end up as raw text in the
-                // XML formats.
-                entries.Append(string.Format(entry, fileName));
+                // The XML formats get file names and title escaped, so characters like & or <
+                // stay text.
+                entries.Append(string.Format(entry, isXml ? System.Security.SecurityElement.Escape(fileName) : fileName));
             }
 
-            string source = string.Format(body, entries.ToString(), title);
+            string source = string.Format(body, entries.ToString(), isXml ? System.Security.SecurityElement.Escape(title) : title);
             System.IO.File.WriteAllText(tempFileName, source);
             return tempFileName;
         }

@@ -75,7 +75,7 @@ public class MoviesTests
     [Fact]
     public void AnExternalPlayerGetsAPlaylistInItsFormat()
     {
-        var files = new List<string> { @"C:\a.avi", @"C:\b.avi" };
+        var files = new List<string> { @"C:\a.avi", @"C:\b.avi", @"C:\Tom & Jerry.avi" };
         var expected = new[]
         {
             new { Player = ExternalVideoPlayer.VlcPlayer, Extension = ".xspf", Text = "<track><location>C:\\a.avi</location></track>" },
@@ -90,6 +90,11 @@ public class MoviesTests
             string text = File.ReadAllText(fileName);
             Assert.Contains(format.Text, text);
             Assert.Contains("Two parts", text);
+            if (format.Player != ExternalVideoPlayer.MediaPlayerClassic)
+            {
+                var playlist = System.Xml.Linq.XDocument.Load(fileName);
+                Assert.Contains(@"C:\Tom & Jerry.avi", playlist.Root.Value + string.Concat(playlist.Descendants().SelectMany(e => e.Attributes()).Select(a => a.Value)));
+            }
         }
     }
 }
