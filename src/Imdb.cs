@@ -188,7 +188,7 @@ Name                                               Genre
 
       // All Read* methods skip lines until their own header marker is found. Only lines after the
       // marker are parsed.
-      string[] lines = File.ReadAllLines(fileName,Encoding.UTF7);
+      string[] lines = File.ReadAllLines(fileName, Encoding.Latin1);
 
       foreach (string line in lines)
       {
@@ -217,7 +217,7 @@ Name                                               Genre
       bool afterHeader = false;
       if (File.Exists(fileName))
       {
-        string[] lines = File.ReadAllLines(fileName, Encoding.UTF7);
+        string[] lines = File.ReadAllLines(fileName, Encoding.Latin1);
 
         foreach (string line in lines)
         {
@@ -248,7 +248,7 @@ Name                                               Genre
       bool afterHeader = false;
       if (File.Exists(fileName))
       {
-        string[] lines = File.ReadAllLines(fileName, Encoding.UTF7);
+        string[] lines = File.ReadAllLines(fileName, Encoding.Latin1);
 
         foreach (string line in lines)
         {
@@ -278,7 +278,7 @@ Name                                               Genre
       string title = string.Empty; string director = string.Empty;
       if (File.Exists(fileName))
       {
-        string[] lines = File.ReadAllLines(fileName, Encoding.UTF7);
+        string[] lines = File.ReadAllLines(fileName, Encoding.Latin1);
 
         foreach (string line in lines)
         {
@@ -362,7 +362,7 @@ Name                                               Genre
       string title = string.Empty; string actor = string.Empty;
       if (File.Exists(fileName))
       {
-        StreamReader sr = new StreamReader(fileName, Encoding.UTF7);
+        using StreamReader sr = new StreamReader(fileName, Encoding.Latin1);
         while (!sr.EndOfStream)
         {
           string line = sr.ReadLine();
@@ -446,7 +446,7 @@ Name                                               Genre
       string movie=string.Empty;
       if (File.Exists(fileName))
       {
-        string[] lines = File.ReadAllLines(fileName, Encoding.UTF7);
+        string[] lines = File.ReadAllLines(fileName, Encoding.Latin1);
 
         foreach (string line in lines)
         {
@@ -605,7 +605,7 @@ Name                                               Genre
       if (File.Exists(fileName))
       {
         bool passed = false;
-        StreamReader sr = new StreamReader(fileName);
+        using StreamReader sr = new StreamReader(fileName);
         string line;
         string[] parts;
         string key; string value;

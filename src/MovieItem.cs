@@ -799,13 +799,14 @@ namespace MultiMediaCenter
             {
                 try
                 {
+                    // The new text is written beside the old file first, so a failed write leaves
+                    // the old .movid in place; the error is swallowed.
+                    File.WriteAllText(fileName + ".tmp", doc.ToString());
                     if (File.Exists(fileName))
                     {
-                        // The old file is deleted before writing, so a failed write leaves no
-                        // .movid at all and the error is swallowed.
                         File.Delete(fileName);
                     }
-                    File.WriteAllText(fileName, doc.ToString());
+                    File.Move(fileName + ".tmp", fileName);
                 }
                 catch (Exception)
                 {
@@ -1190,15 +1191,15 @@ namespace MultiMediaCenter
             {
                 string s = ImdbRating.Trim();
 
-                // Keeps only the text before the first space, e.g. "7.5 /10" parses as 7.5;
-                // parsing uses the current culture's decimal separator.
+                // Keeps only the text before the first space, e.g. "7.5 /10" parses as 7.5; a dot
+                // or a comma is the decimal separator, whatever the current culture.
                 if (s.IndexOf(" ") > 0)
                 {
                     s = s.Substring(0, s.IndexOf(" ")).Trim();
                 }
 
                 double d;
-                if (Double.TryParse(s, out d))
+                if (Double.TryParse(s.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out d))
                 {
                     return d;
                 }
@@ -1248,8 +1249,8 @@ namespace MultiMediaCenter
                     Directory.CreateDirectory(directory);
                 }
 
-                // The temp name is set before decoding, so on failure PosterFileNameTemp can name
-                // a file that was never written.
+                // The temp name is set before decoding and cleared again on failure, so it names
+                // only a written thumbnail.
                 PosterFileNameTemp = directory + "\\" + Guid.NewGuid().ToString() + ".jpg";
 
                 MemoryStream memoryStream = null;
@@ -1306,6 +1307,7 @@ namespace MultiMediaCenter
                 }
                 catch (Exception)
                 {
+                    PosterFileNameTemp = null;
                 }
                 finally
                 {

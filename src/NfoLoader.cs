@@ -31,14 +31,12 @@ namespace MultiMediaCenter
                         {
                             case CarriageReturn:
                             case LineFeed:
-                                // A CR or LF starts a new line only if the byte before was not CR
-                                // or LF, so a CRLF pair gives one line break. A second pair in a
-                                // row resets the flag and adds no break, so two CRLFs in a row
-                                // give a single break.
-                                if (!firstCarriageReturnFound)
+                                // A CR or LF starts a new line, except an LF right after a CR, so a
+                                // CRLF pair gives one line break and two LFs in a row give two.
+                                if (eachByte == CarriageReturn || !firstCarriageReturnFound)
                                 {
                                     builder.AppendLine();
-                                    firstCarriageReturnFound = true;
+                                    firstCarriageReturnFound = eachByte == CarriageReturn;
                                 }
                                 else
                                 {

@@ -40,6 +40,8 @@ namespace MultiMediaCenter
 
         private System.Windows.Forms.Timer _shutDownTimer;
 
+        private EventHandler _shutDownTimerTick;
+
         private int _shutdownSeconds;
 
         private bool _repeatWhenDone;
@@ -1242,11 +1244,13 @@ return _root;
             // thread here. This lets worker_ProgressChanged write to the label directly.
             _worker.ReportProgress(0, "Cleaning cache - please wait...");
             _worker.ReportProgress(0, "Scanning for new files - please wait...");
-            _root = MovieItem.BuildTreeAndAddInfo(MovieItem.GetMovieFileList(), "Video");
+            // The new tree is filled in here and handed to _root only when done, so the UI thread
+            // never reads a half-processed tree.
+            MovieItem root = MovieItem.BuildTreeAndAddInfo(MovieItem.GetMovieFileList(), "Video");
             _worker.ReportProgress(0, "Creating thumbnails - please wait...");
 
             MovieItem old;
-            foreach (var item in _root.AsList())
+            foreach (var item in root.AsList())
             {
                 // Cancellation is checked between items, so a scan stops part way with the items
                 // visited so far already updated.
@@ -1286,6 +1290,7 @@ return _root;
                     }                    
                 }
             }
+            _root = root;
         }
 
         void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
@@ -1430,10 +1435,11 @@ return _root;
         public static MovieItem DeserializeMovies(string fileName)
         {
             XmlSerializer xmlSerializer = new XmlSerializer(typeof(MovieItem));
-            TextReader textReader = new StreamReader(fileName);
-            MovieItem root = (MovieItem)xmlSerializer.Deserialize(textReader);
-            textReader.Close();
-            return root;
+            using (TextReader textReader = new StreamReader(fileName))
+            {
+                MovieItem root = (MovieItem)xmlSerializer.Deserialize(textReader);
+                return root;
+            }
         }
 
         private void LoadPlayList()
@@ -1602,7 +1608,7 @@ return _root;
                     // back to exactly that fifth. For a 300-high poster with an 80-high label,
                     // 300/80 = 3.75, so the ratio is 5/3.75 ≈ 1.33 and the font size is divided by
                     // it.
-                    if (image.Height > 40 && image.Source.Height / label.ActualHeight < 5)
+                    if (image.Source.Height > 40 && image.Source.Height / label.ActualHeight < 5)
                     {
                         ratio = 5 / (image.Source.Height / label.ActualHeight);
                         label.FontSize /= ratio;
@@ -1973,8 +1979,11 @@ return _root;
             // reaches 0.
             _shutdownSeconds = 25;
             // The label is captured in the handler so each tick rewrites the text of the popup
-            // shown here. Cancelling stops the timer in buttonCancel_Click.
-            _shutDownTimer.Tick += delegate { ShutDownTimerTick(label); };
+            // shown here; the handler of an earlier popup is removed first. Cancelling stops the
+            // timer in buttonCancel_Click.
+            _shutDownTimer.Tick -= _shutDownTimerTick;
+            _shutDownTimerTick = delegate { ShutDownTimerTick(label); };
+            _shutDownTimer.Tick += _shutDownTimerTick;
             _shutDownTimer.Start();
         }
 
@@ -2603,15 +2612,17 @@ return _root;
 
         private void ButtonPlaylistMoveUp_Click(object sender, RoutedEventArgs e)
         {
-            // Index 0 cannot move up; the selected entry swaps with its neighbour in _playlist
-            // before the list box is rebuilt from it.
+            // Index 0 cannot move up; the selected entry swaps in _playlist with the entry of the
+            // row above before the list box is rebuilt from it.
             if (ListBoxPlaylist.Items.Count > 0 && ListBoxPlaylist.SelectedIndex >= 1)
             {
                 int selectedIndex = ListBoxPlaylist.SelectedIndex;
+                int index = PlaylistIndex(selectedIndex);
+                int otherIndex = PlaylistIndex(selectedIndex - 1);
 
-                var temp = _playlist.Children[selectedIndex];
-                _playlist.Children[selectedIndex] = _playlist.Children[selectedIndex - 1];
-                _playlist.Children[selectedIndex - 1] = temp;
+                var temp = _playlist.Children[index];
+                _playlist.Children[index] = _playlist.Children[otherIndex];
+                _playlist.Children[otherIndex] = temp;
                 selectedIndex--;
 
                 RefreshPlaylist();
@@ -2628,10 +2639,12 @@ return _root;
             if (ListBoxPlaylist.Items.Count > 0 && ListBoxPlaylist.SelectedIndex >= 0 && ListBoxPlaylist.SelectedIndex < ListBoxPlaylist.Items.Count - 1)
             {
                 int selectedIndex = ListBoxPlaylist.SelectedIndex;
+                int index = PlaylistIndex(selectedIndex);
+                int otherIndex = PlaylistIndex(selectedIndex + 1);
 
-                var temp = _playlist.Children[selectedIndex];
-                _playlist.Children[selectedIndex] = _playlist.Children[selectedIndex + 1];
-                _playlist.Children[selectedIndex + 1] = temp;
+                var temp = _playlist.Children[index];
+                _playlist.Children[index] = _playlist.Children[otherIndex];
+                _playlist.Children[otherIndex] = temp;
                 selectedIndex++;
 
                 RefreshPlaylist();
@@ -2672,7 +2685,7 @@ return _root;
             if (ListBoxPlaylist.SelectedIndex >= 0)
             {
                 int selectedIndex = ListBoxPlaylist.SelectedIndex;
-                _playlist.Children.RemoveAt(selectedIndex);
+                _playlist.Children.RemoveAt(PlaylistIndex(selectedIndex));
                 RefreshPlaylist();
                 // When the last row was removed, the selection moves to the new last row. If the
                 // list is now empty, the index falls to -1 and nothing is selected.
@@ -2687,6 +2700,21 @@ return _root;
                 ListBoxPlaylist.ScrollIntoView(ListBoxPlaylist.SelectedItem);
                 SavePlayList();
             }
+        }
+
+        /// <summary>
+        /// The _playlist index of a list box row; entries whose file is missing have no row, so
+        /// only the ones that exist are counted.
+        /// </summary>
+        private int PlaylistIndex(int row)
+        {
+            int index = 0;
+            for (; index < _playlist.Children.Count; index++)
+            {
+                if (File.Exists(_playlist.Children[index].FileName) && row-- == 0)
+                    break;
+            }
+            return index;
         }
 
         private void RefreshPlaylist()

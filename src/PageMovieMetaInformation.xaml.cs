@@ -81,7 +81,7 @@ namespace MultiMediaCenter
                     _parentMovieItem = null;
                     SetPageFromMovieItem(movieItem, true);
                 }
-                else if (movieItem.IsFolder || (movieItem.Children != null && movieItem.Children.Count > 0))
+                else if (movieItem.IsFolder && (movieItem.Children != null && movieItem.Children.Count > 0))
                 {
                     ButtonCancel.Content = "Done";
                     ButtonPrevious.Visibility = Visibility.Visible;

@@ -416,7 +416,7 @@ namespace MultiMediaCenter
                     label.Measure(size);
                     label.Arrange(new Rect(label.DesiredSize));
 
-                    if (image.Height > 40 && image.Source.Height / label.ActualHeight < 5)
+                    if (image.Source.Height > 40 && image.Source.Height / label.ActualHeight < 5)
                     {
                         double factor = 5 / (image.Source.Height / label.ActualHeight);
                         label.FontSize /= factor;

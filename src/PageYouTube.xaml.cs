@@ -24,6 +24,7 @@ namespace MultiMediaCenter
     private const string ActionRepeat = "Finished action: Repeat";
 
     private System.Windows.Forms.Timer _shutDownTimer;
+    private EventHandler _shutDownTimerTick;
     private int _shutdownSeconds;
     private bool _repeatWhenDone;
     private bool _shutdownWhenDone;
@@ -1893,12 +1894,14 @@ namespace MultiMediaCenter
       GridPopup.BeginAnimation(OpacityProperty, animation);
       ShowPopupBackground();
 
-      // start shutdown in 25 seconds
+      // start shutdown in 25 seconds; the handler of an earlier popup is removed first
       _shutdownSeconds = 25;
-      _shutDownTimer.Tick += delegate
+      _shutDownTimer.Tick -= _shutDownTimerTick;
+      _shutDownTimerTick = delegate
       {
         ShutDownTimerTick(label);
       };
+      _shutDownTimer.Tick += _shutDownTimerTick;
       _shutDownTimer.Start();
 
     }

@@ -28,12 +28,12 @@ public class ConfigurationTests
         byte[] box = { 0xC9, 0xCD, 0xBB };
         using (var stream = File.Create(nfo))
         {
-            byte[] text = System.Text.Encoding.ASCII.GetBytes("Title: Fargo\r\n\tDrama\nBox ");
+            byte[] text = System.Text.Encoding.ASCII.GetBytes("Title: Fargo\r\n\tDrama\n\nBox ");
             stream.Write(text, 0, text.Length);
             stream.Write(box, 0, box.Length);
         }
 
-        string expected = "Title: Fargo" + Environment.NewLine + "    Drama" + Environment.NewLine + "Box \u2554\u2550\u2557";
+        string expected = "Title: Fargo" + Environment.NewLine + "    Drama" + Environment.NewLine + Environment.NewLine + "Box \u2554\u2550\u2557";
         Assert.Equal(expected, NfoLoader.LoadNfoFile(nfo));
     }
 

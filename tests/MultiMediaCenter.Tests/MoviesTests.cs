@@ -19,6 +19,16 @@ public class MoviesTests
         Assert.Equal("8.1", movie.ImdbRating);
         Assert.Equal("1996", movie.Year);
         Assert.Equal("Thriller", movie.Genre);
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal(8.1, movie.GetRatingAsDouble());
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
         // The cache gives back an empty poster name; a poster put beside the movie later is found.
         movie.PosterFileName = "";
         File.WriteAllText(Path.Combine(folder, "fargo.jpg"), "poster");
@@ -53,10 +63,10 @@ public class MoviesTests
     {
         string imdb = StateNavigator.BaseDirectory + @"IMDB\";
         Directory.CreateDirectory(imdb);
-        foreach (string derived in new[] { "Movies.txt", "Ratings_1.txt", "Ratings_F.txt", "Genres_F.txt" })
+        foreach (string derived in new[] { "Movies.txt", "Ratings_1.txt", "Ratings_F.txt", "Ratings_L.txt", "Genres_F.txt" })
             File.Delete(imdb + derived);
-        File.WriteAllLines(imdb + "movies.list", new[] { "MOVIES LIST", "===========", "1984 (1984)\t\t\t1984", "Fargo (1996)\t\t\t1996", "Metropolis (1927)\t\t\t1927" });
-        File.WriteAllLines(imdb + "ratings.list", new[] { "New  Distribution  Votes  Rank  Title", "      0000001222  120000   7.1  1984 (1984)", "      0000000125  500000   8.1  Fargo (1996)" });
+        File.WriteAllLines(imdb + "movies.list", new[] { "MOVIES LIST", "===========", "1984 (1984)\t\t\t1984", "Fargo (1996)\t\t\t1996", "Love+Hate (2005)\t\t\t2005", "Metropolis (1927)\t\t\t1927" });
+        File.WriteAllLines(imdb + "ratings.list", new[] { "New  Distribution  Votes  Rank  Title", "      0000001222  120000   7.1  1984 (1984)", "      0000000125  500000   8.1  Fargo (1996)", "      0000000125  1000   6.0  Love+Hate (2005)" });
         File.WriteAllLines(imdb + "genres.list", new[] { "THE GENRES LIST", "===============", "Fargo (1996)\t\t\t\tCrime", "Fargo (1996)\t\t\t\tThriller" });
 
         var search = new Imdb();
@@ -70,6 +80,7 @@ public class MoviesTests
         Assert.Equal("8.1 (500000 votes)", movie.ImdbRating);
         Assert.Equal("Crime/Thriller", movie.Genre);
         Assert.Equal("7.1 (120000 votes)", search.SearchExact("1984 (1984)").ImdbRating);
+        Assert.Equal("6.0 (1000 votes)", search.SearchExact("Love+Hate (2005)").ImdbRating);
     }
 
     [Fact]
