@@ -324,6 +324,8 @@ namespace MultiMediaCenter
       if (IsMediaLoaded)
       {
         MediaElementStreamPlayer.Stop();
+        // A stopped stream counts as paused, so Space plays it again.
+        _isPaused = true;
       }
     }
 

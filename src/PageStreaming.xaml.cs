@@ -549,13 +549,13 @@ namespace MultiMediaCenter
         public static StreamingItem DeserializeStreamingItems()
         {
             var deserializer = new XmlSerializer(typeof(StreamingItem));
-            // Reader is closed only on success; an exception during Deserialize leaves the file
-            // open.
-            TextReader reader = new StreamReader(StreamingItem.CacheXmlFile);
-            var folder = (StreamingItem)deserializer.Deserialize(reader);
-            reader.Close();
+            // The reader is closed also when Deserialize throws.
+            using (TextReader reader = new StreamReader(StreamingItem.CacheXmlFile))
+            {
+                var folder = (StreamingItem)deserializer.Deserialize(reader);
 
-            return folder;
+                return folder;
+            }
         }
 
         #endregion

@@ -23,9 +23,8 @@ namespace MultiMediaCenter.Classes.StreamScrapers
 
             string prefix = "http://www.dr.dk/odp/default.aspx?template=flad_programserie&guid=";
 
-            // Pages are decoded as UTF-7, so text outside that encoding may come out garbled in
-            // titles.
-            string text = Utility.LoadUrlAsText("http://www.dr.dk/odp/default.aspx?template=flad_alle_programserier", System.Text.Encoding.UTF7);
+            // Pages are decoded as UTF-8, the site's own encoding.
+            string text = Utility.LoadUrlAsText("http://www.dr.dk/odp/default.aspx?template=flad_alle_programserier", System.Text.Encoding.UTF8);
 
             string programTitle = @"<div class=""programTitle"">";
             string directDownlaodString = @"<a href=""default.aspx?template=flad_programserie&amp;guid=";
@@ -57,7 +56,7 @@ namespace MultiMediaCenter.Classes.StreamScrapers
                     if (directDownload.Contains(@""""))
                     {
                         directDownload = directDownload.Substring(0, directDownload.IndexOf(@""""));
-                        string subDirect = Utility.LoadUrlAsText(directDownload, System.Text.Encoding.UTF7);
+                        string subDirect = Utility.LoadUrlAsText(directDownload, System.Text.Encoding.UTF8);
 
                         string serviceUrlDr = "http://www.dr.dk/Forms/Published/PlaylistGen.aspx?qid";
                         string serviceUrlDebug = "http://geo.dr.dk/findLocation";
