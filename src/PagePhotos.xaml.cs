@@ -184,7 +184,14 @@ namespace MultiMediaCenter
         {
           if (File.Exists(PhotoItem.CacheXmlFile))
           {
-            _root = DeserializePhotos();
+            try
+            {
+              _root = DeserializePhotos();
+            }
+            catch (InvalidOperationException)
+            {
+              // A cache that can't be read is left out; the scan below builds the tree anew.
+            }
           }
 
           Scan();
@@ -198,7 +205,16 @@ namespace MultiMediaCenter
           }
           else
           {
-            LoadPhotosXml();
+            try
+            {
+              LoadPhotosXml();
+            }
+            catch (InvalidOperationException)
+            {
+              // A cache that can't be read is scanned anew, as if it were missing.
+              Scan();
+              return;
+            }
 
             // Navigation holds the Menu button plus the root. One child or fewer means the bar was
             // never built for this root.
@@ -675,6 +691,12 @@ namespace MultiMediaCenter
 
     private void Scan()
     {
+      // A scan that is still running is not started again.
+      if ((null != _worker) && _worker.IsBusy)
+      {
+        return;
+      }
+
       GridPopupContent.Children.Clear();
       this.GridPopup.HorizontalAlignment = HorizontalAlignment.Center;
       this.GridPopup.VerticalAlignment = VerticalAlignment.Center;
@@ -1198,18 +1220,18 @@ namespace MultiMediaCenter
 
     /// <summary>
     /// Parses the cache with DTD processing prohibited and no resolver, so the file cannot pull in
-    /// external entities. The reader is closed only when parsing succeeds.
+    /// external entities. The reader is closed also when parsing fails.
     /// </summary>
     public static PhotoItem DeserializePhotos()
     {
       var reader = new Xml.XmlSerializer(typeof(PhotoItem));
-      System.IO.TextReader file = new System.IO.StreamReader(PhotoItem.CacheXmlFile);
-      var xmlReader = System.Xml.XmlReader.Create(file, new System.Xml.XmlReaderSettings { DtdProcessing = System.Xml.DtdProcessing.Prohibit, XmlResolver = null });
-      var playerList = (PhotoItem)reader.Deserialize(xmlReader);
+      using (System.IO.TextReader file = new System.IO.StreamReader(PhotoItem.CacheXmlFile))
+      {
+        var xmlReader = System.Xml.XmlReader.Create(file, new System.Xml.XmlReaderSettings { DtdProcessing = System.Xml.DtdProcessing.Prohibit, XmlResolver = null });
+        var playerList = (PhotoItem)reader.Deserialize(xmlReader);
 
-      file.Close();
-
-      return playerList;
+        return playerList;
+      }
     }
 
     private void SavePhotosXml()
@@ -1221,8 +1243,8 @@ namespace MultiMediaCenter
     }
 
     /// <summary>
-    /// Cached after the first count. 0 means not yet counted. RebuildXml resets it to 0 when the
-    /// tree changes.
+    /// Cached after the first count. 0 means not yet counted. RebuildXml sets it to the number of
+    /// new files, the ones the scan makes thumbnails for.
     /// </summary>
     public int TotalCount
     {
@@ -1261,7 +1283,7 @@ namespace MultiMediaCenter
       var serieItems = BaseItem<PhotoItem>.GetFileList(StateNavigator.Configuration.Photos.FileTypes, StateNavigator.Configuration.Photos.SourceFolders).Select(item => item).ToList();
 
       _root = BaseItem<PhotoItem>.BuildTree(serieItems, "Photos");
-      _totalCount = 0;
+      _totalCount = _root.AsFileList().Count(i => !_oldItems.Any(oi => oi.FileName == i.FileName));
 
       _labelScanning.Content = "Creating thumbnails - please wait..."; ;
 

@@ -111,8 +111,9 @@ namespace MultiMediaCenter
         {
             var random = new Random();
 
-            // Fifteen falling images run at once, and each one replaces itself when it finishes.
-            for (int i = 0; i < 15; i++)
+            // Fifteen falling images run at once, and each one replaces itself when it finishes;
+            // fewer when the list runs out of images that load.
+            for (int i = 0; i < 15 && this._imageList.Count > 0; i++)
             {
                 var listIndex = random.Next(this._imageList.Count);
                 MakeImageScroller(this._imageList[listIndex]);
@@ -133,10 +134,15 @@ namespace MultiMediaCenter
                 item.BitmapSource = Utility.LoadPhotoAsBitmapSource(item.FileName, 250);
             }
             
-            // A failed load retries with another random image. If no image in the list loads, this
-            // recursion never ends.
+            // A failed load drops the image from the list and retries with another random image;
+            // when none is left, no scroller is made.
             if (item.BitmapSource == null)
             {
+                this._imageList.Remove(item);
+                if (this._imageList.Count == 0)
+                {
+                    return;
+                }
                 var newRandomIndex = random.Next(this._imageList.Count);
                 this.MakeImageScroller(this._imageList[newRandomIndex]);
                 return;
