@@ -50,8 +50,8 @@ namespace MultiMediaCenter
 
         /// <summary>
         /// Writes a JPEG thumbnail of ImageFileName into the directory under a new GUID name. The
-        /// file name is assigned before decoding, so on any failure it points to a file that may
-        /// not exist. Errors are swallowed.
+        /// file name is assigned before decoding and cleared again on any failure. Errors are
+        /// swallowed.
         /// </summary>
         internal void SaveThumbNailImage(string directory)
         {
@@ -116,6 +116,7 @@ namespace MultiMediaCenter
                 }
                 catch (Exception )
                 {
+                    this.ThumbnailImageFileName = null;
                 }
                 finally
                 {
@@ -149,10 +150,10 @@ namespace MultiMediaCenter
         }
 
         /// <summary>
-        /// Fills tag fields from the file's tag. Album falls back to the WXXX frame. Artist falls
+        /// Fills tag fields from the file's tag. Album falls back to the TOAL frame. Artist falls
         /// back to TOPE, then TCOM. The title is replaced only when the tag has a non-empty one.
         /// Artist, track, album and genre are always overwritten, even with null. Any exception is
-        /// swallowed and the item is left partly filled.
+        /// swallowed and the item is left partly filled; the processor is closed either way.
         /// </summary>
         public void FillMetaInformation(ProcessorManager manager)
         {
@@ -179,7 +180,7 @@ namespace MultiMediaCenter
                     }
                     if (String.IsNullOrEmpty(album))
                     {
-                        tf = results.Tag.Frames.GetFirstTextFrame(Orthogonal.NTag.FrameID.WXXX);
+                        tf = results.Tag.Frames.GetFirstTextFrame(Orthogonal.NTag.FrameID.TOAL);
                         if (tf != null)
                         {
                             album = tf.Text;
@@ -233,12 +234,13 @@ namespace MultiMediaCenter
                     TrackNumber = trackNumber;
                     Album = album;
                     Genre = genre;
-
-                    // Close is only reached on success, so a parse error skips it.
-                    processor.Close();
                 }
                 catch
                 {
+                }
+                finally
+                {
+                    processor.Close();
                 }
             }
         }

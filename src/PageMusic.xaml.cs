@@ -68,7 +68,7 @@ namespace MultiMediaCenter
 				if (e.Button == MediaCenterButton.Clear || e.Button == MediaCenterButton.Back)
 				{
 					// Back during a scan cancels the worker. The worker stops at its next item
-					// check, and RunWorkerCompleted still saves the cache.
+					// check, and RunWorkerCompleted leaves the cache as it was.
 					if (_worker != null && _worker.IsBusy == true)
 					{
 						_worker.CancelAsync();
@@ -149,7 +149,7 @@ namespace MultiMediaCenter
 				if(_mediaPlayer != null)
 				{
 					TimeSpan ts = _mediaPlayer.Position;
-					if (ts.Milliseconds > 0)
+					if (ts.TotalMilliseconds > 0)
 					{
 						_mediaPlayer.Play();
 						return;
@@ -623,10 +623,11 @@ namespace MultiMediaCenter
 		private MusicItem DeserializeMusic(string fileName)
 		{
 			XmlSerializer x = new XmlSerializer(typeof(MusicItem));
-			TextReader tr = new StreamReader(fileName);
-			MusicItem item = (MusicItem)x.Deserialize(tr);
-			tr.Close();
-			return item;
+			using (TextReader tr = new StreamReader(fileName))
+			{
+				MusicItem item = (MusicItem)x.Deserialize(tr);
+				return item;
+			}
 		}
 
 		private void SaveMusicXml()
@@ -683,6 +684,7 @@ namespace MultiMediaCenter
 			{
 				if (_worker.CancellationPending == true)
 				{
+					e.Cancel = true;
 					break;
 				}
 				sum++;
@@ -722,9 +724,13 @@ namespace MultiMediaCenter
 
 		private void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
-			// The cache is saved even after cancellation, so a partial scan is persisted. The view
-			// is reloaded only while the scan popup is still shown.
-			SaveMusicXml();
+			// A cancelled or failed scan is not saved, so the cache keeps the last whole scan with
+			// the tags of the files this one did not reach. The view is reloaded from the cache
+			// only while the scan popup is still shown.
+			if (!e.Cancelled && e.Error == null)
+			{
+				SaveMusicXml();
+			}
 			if (GridPopup.Visibility == Visibility.Visible)
 			{
 				LoadMusicXml();
@@ -936,7 +942,7 @@ namespace MultiMediaCenter
 			if (_mediaPlayer != null)
 			{
 				TimeSpan ts = _mediaPlayer.Position;
-				if (ts.Milliseconds > 0)
+				if (ts.TotalMilliseconds > 0)
 				{
 					_mediaPlayer.Play();
 					_playProgressTimer.Start();
@@ -976,7 +982,7 @@ namespace MultiMediaCenter
 			if (_mediaPlayer != null && _mediaPlayer.HasAudio == true)
 			{
 				TimeSpan ts = _mediaPlayer.Position;
-				if (ts.Milliseconds > 0)
+				if (ts.TotalMilliseconds > 0)
 				{
 					_mediaPlayer.Play();
 					_playProgressTimer.Start();
@@ -1072,7 +1078,8 @@ namespace MultiMediaCenter
 
 		/// <summary>
 		/// Up on an open information popup and Down on an open playlist close them. Any other
-		/// queued key goes through the normal button handler as a keyboard press.
+		/// queued key goes through the normal button handler as a keyboard press. The key is then
+		/// cleared, so a later animation does not replay it.
 		/// </summary>
 		private void FireLastKeyPressedWhileAnimating()
 		{
@@ -1091,6 +1098,7 @@ namespace MultiMediaCenter
 					var ea = new RemoteControlEventArgs(_lastKeyPressedWhileAnimating, RemoteControl.InputDevice.Key);
 					RemoteOrKeyboard_ButtonPressed(null, ea);
 				}
+				_lastKeyPressedWhileAnimating = MediaCenterButton.None;
 			}
 		}
 

@@ -9,14 +9,14 @@ using System.Linq;
 namespace Orthogonal.NTag
 {
     /// <summary>
-    /// The ID3 frames that the music library reads: title, album, user link, artist, original
-    /// artist, composer, track and genre.
+    /// The ID3 frames that the music library reads: title, album, original album, artist,
+    /// original artist, composer, track and genre.
     /// </summary>
     public enum FrameID
     {
         TIT2,
         TALB,
-        WXXX,
+        TOAL,
         TPE1,
         TOPE,
         TCOM,
@@ -78,8 +78,7 @@ namespace Orthogonal.NTag
                 foreach (TagLib.Id3v2.Frame frame in tag.GetFrames())
                 {
                     string id = frame.FrameId.ToString();
-                    string[] text = frame is TagLib.Id3v2.TextInformationFrame ? ((TagLib.Id3v2.TextInformationFrame)frame).Text
-                        : frame is TagLib.Id3v2.UrlLinkFrame ? ((TagLib.Id3v2.UrlLinkFrame)frame).Text : null;
+                    string[] text = frame is TagLib.Id3v2.TextInformationFrame ? ((TagLib.Id3v2.TextInformationFrame)frame).Text : null;
                     if (text == null)
                         continue;
                     // A genre may be given by its number in the ID3 genre list.
@@ -93,7 +92,7 @@ namespace Orthogonal.NTag
 
         public void Close()
         {
-            this._file.Dispose();
+            this._file?.Dispose();
             this._file = null;
         }
     }
