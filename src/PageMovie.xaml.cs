@@ -2673,7 +2673,7 @@ return _root;
 
         private void ButtonPlaylistDown_Click(object sender, RoutedEventArgs e)
         {
-            if (ListBoxPlaylist.Items.Count > 0 && ListBoxPlaylist.SelectedIndex < ListBoxPlaylist.Items.Count)
+            if (ListBoxPlaylist.Items.Count > 0 && ListBoxPlaylist.SelectedIndex < ListBoxPlaylist.Items.Count - 1)
             {
                 ListBoxPlaylist.SelectedIndex ++;
                 ListBoxPlaylist.ScrollIntoView(ListBoxPlaylist.SelectedItem);

@@ -176,10 +176,11 @@ namespace MultiMediaCenter
     public static YouTubeItem DeserializeYouTubeItems(string fileName)
     {
       XmlSerializer deserializer = new XmlSerializer(typeof(YouTubeItem));
-      TextReader textReader = new StreamReader(fileName);
-      var youTubeItems = (YouTubeItem)deserializer.Deserialize(textReader);
-      textReader.Close();
-      return youTubeItems;
+      using (TextReader textReader = new StreamReader(fileName))
+      {
+        var youTubeItems = (YouTubeItem)deserializer.Deserialize(textReader);
+        return youTubeItems;
+      }
     }
 
     private void SaveDownloadedFileList()
@@ -401,7 +402,7 @@ namespace MultiMediaCenter
         dataLen += readLength;
 
         // Both streams are closed here, so callers must not reuse them. When either stream is
-        // null, nothing is closed and 0 is returned.
+        // null, 0 is returned and the caller closes them.
         readStream.Close();
         writeStream.Close();
 
@@ -422,9 +423,13 @@ namespace MultiMediaCenter
         _downloadingItem.FileName = YouTubeItem.DownloadFolder + "\\" + Guid.NewGuid().ToString() + ".mp4";
       }
 
-      FileStream fileStream = new FileStream(_downloadingItem.FileName, FileMode.Create, FileAccess.Write);
-      Stream stream = _downloadingItem.GetStream(true);
-      long bytesDownloaded = ReadWriteStream(stream, fileStream);
+      // The streams are closed also when getting or reading the source fails.
+      long bytesDownloaded;
+      using (FileStream fileStream = new FileStream(_downloadingItem.FileName, FileMode.Create, FileAccess.Write))
+      using (Stream stream = _downloadingItem.GetStream(true))
+      {
+        bytesDownloaded = ReadWriteStream(stream, fileStream);
+      }
       // Fewer than 2048 bytes written means the first stream gave no usable video, so the download
       // is redone with GetStream(false) into an .lfv file. The short .mp4 file stays on disk. A
       // stopped download is not tried again and is marked cancelled.
@@ -436,9 +441,11 @@ namespace MultiMediaCenter
         {
           _downloadingItem.FileName = YouTubeItem.DownloadFolder + "\\" + Guid.NewGuid().ToString() + ".lfv";
         }
-        fileStream = new FileStream(_downloadingItem.FileName, FileMode.Create, FileAccess.Write);
-        stream = _downloadingItem.GetStream(false);
-        bytesDownloaded = ReadWriteStream(stream, fileStream);
+        using (FileStream fileStream = new FileStream(_downloadingItem.FileName, FileMode.Create, FileAccess.Write))
+        using (Stream stream = _downloadingItem.GetStream(false))
+        {
+          bytesDownloaded = ReadWriteStream(stream, fileStream);
+        }
       }
       e.Cancel = _worker.CancellationPending;
     }
@@ -501,10 +508,11 @@ namespace MultiMediaCenter
     {
       LabelDownloadProgress.Content = "Download of " + _downloadingItem.ShortTitle + " completed";
 
-      if (e.Cancelled)
+      if (e.Cancelled || e.Error != null)
       {
-        // A stopped download is recorded nowhere: its part file goes, and the queue stops.
-        LabelDownloadProgress.Content = "Download stopped";
+        // A stopped or failed download is recorded nowhere: its part file goes, and the queue
+        // stops.
+        LabelDownloadProgress.Content = e.Cancelled ? "Download stopped" : "Download failed";
         try
         {
           File.Delete(_downloadingItem.FileName);
@@ -534,7 +542,9 @@ namespace MultiMediaCenter
         LabelDownloadProgress.Content = "Download failed";
         _worker = null;
         _downloadingItem = null;
-        StartDownloadOfNextFile();
+        // The queue stops here, since the next download would be this entry again: it still has
+        // no file.
+        StackPanelDownloadProgress.BeginAnimation(OpacityProperty, new DoubleAnimation(.0, TimeSpan.FromSeconds(1)));
       }
       RefreshPlaylist();
     }
@@ -1356,7 +1366,7 @@ namespace MultiMediaCenter
 
     private void ButtonPlaylistDown_Click(object sender, RoutedEventArgs e)
     {
-      if (ListBoxPlaylist.Items.Count > 0 && ListBoxPlaylist.SelectedIndex < ListBoxPlaylist.Items.Count)
+      if (ListBoxPlaylist.Items.Count > 0 && ListBoxPlaylist.SelectedIndex < ListBoxPlaylist.Items.Count - 1)
       {
         ListBoxPlaylist.SelectedIndex += 1;
         ListBoxPlaylist.ScrollIntoView(ListBoxPlaylist.SelectedItem);
@@ -1733,9 +1743,10 @@ namespace MultiMediaCenter
       var search = TextBoxSearch.Text.Trim();
       if (search.Length > 0)
       {
-        _searchIndex -= 25;
-        if (_searchIndex >= 0)
+        // On the first page the offset stays at 0, so Next 25 still gives the second page.
+        if (_searchIndex >= 25)
         {
+          _searchIndex -= 25;
           search = search.Replace("  ", " ");
           _root = new YouTubeItem("Search: " + search) { Children = YouTubeItem.LoadVideosBySearch(search, _searchIndex + 1) };
           InitializeNavigation();

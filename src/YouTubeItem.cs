@@ -26,7 +26,7 @@ namespace MultiMediaCenter
         private const string VideoQualityMp4HD = "&fmt=22";
 
         /// <summary>
-        /// {0} is the search text with spaces already turned into "+", and {1} is the 1-based start
+        /// {0} is the escaped search text with spaces turned into "+", and {1} is the 1-based start
         /// index. A page holds at most 25 results, so paging steps by 25 (1, 26, 51, ...).
         /// </summary>
         private const string YouTubeSearch = "http://gdata.youtube.com/feeds/api/videos?q={0}&orderby=viewCount&start-index={1}&max-results=25&v=2";
@@ -225,9 +225,8 @@ namespace MultiMediaCenter
         /// <returns>List of YouTubeItem objects</returns>
         public static List<YouTubeItem> LoadVideosBySearch(string searchText, int startIndex)
         {
-            // Only spaces are replaced. Other characters go into the query unescaped, so "&" or
-            // "#" in the text would change the URL.
-            searchText = searchText.Replace(" ", "+");
+            // The text is escaped, so "&", "#" or "=" are searched for; spaces become "+".
+            searchText = Uri.EscapeDataString(searchText).Replace("%20", "+");
             string uri = string.Format(YouTubeSearch, searchText, startIndex);
 
             return LoadVideos(uri);
@@ -292,9 +291,9 @@ namespace MultiMediaCenter
 
             foreach (XElement entry in entries)
             {
-                // Title, author, published, duration, keywords and thumbnail are read without null
-                // checks. If any one is missing in an entry, an exception escapes to LoadVideos
-                // and the whole list is discarded.
+                // Title, author, published, duration and thumbnail are read without null checks. If
+                // any one is missing in an entry, an exception escapes to LoadVideos and the whole
+                // list is discarded; a missing description or keywords element gives null.
                 XElement group = entry.Element(xsmrss + "group");
                 XElement link = entry.Element(xsa + "link");
                 string linkstr = link.Attribute("href").Value;
@@ -302,14 +301,14 @@ namespace MultiMediaCenter
                 YouTubeItem youTubeItem = new YouTubeItem();
                 youTubeItem.Title = group.Element(xsmrss + "title").Value;
                 youTubeItem.Author = entry.Element(xsa + "author").Element(xsa + "name").Value;
-                youTubeItem.Description = group.Element(xsmrss + "description").Value; // It can be null.
+                youTubeItem.Description = (string)group.Element(xsmrss + "description"); // It can be null.
                 youTubeItem.PublishedDate = entry.Element(xsa + "published").Value;
                 youTubeItem.LinkUrl = linkstr;
                 youTubeItem.FileName = "N/A";
                 youTubeItem.Duration = group.Element(xsyt + "duration").Attribute("seconds").Value;
 
                 // It can be null
-                youTubeItem.Category = group.Element(xsmrss + "keywords").Value;
+                youTubeItem.Category = (string)group.Element(xsmrss + "keywords");
 
                 youTubeItem.ThumbnailUrl = group.Element(xsmrss + "thumbnail").Attribute("url").Value;
                 youTubeItem.ThumbnailWidth = group.Element(xsmrss + "thumbnail").Attribute("width").Value;
