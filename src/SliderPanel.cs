@@ -74,6 +74,7 @@ namespace MultiMediaCenter
             : base()
         {
             _speedUpAnimationTimer.Elapsed += SpeedUpAnimationTimer_Elapsed;
+            _AnimationCompletedTimer.Elapsed += _AnimationCompletedTimer_Elapsed;
 
             Background = Brushes.Transparent;
         }
@@ -619,13 +620,11 @@ namespace MultiMediaCenter
             animation.AccelerationRatio = 0.2;
             animation.DecelerationRatio = 0.7;
 
-            // Animations are not watched for completion. Instead a timer with the same duration
-            // clears _animating; Elapsed is unsubscribed first, so the handler is attached once.
+            // Animations are not watched for completion. Instead a timer with the same duration,
+            // whose handler the constructor attaches, clears _animating.
             if (isLastAnimation == true)
             {
                 _AnimationCompletedTimer.Interval = duration;
-                _AnimationCompletedTimer.Elapsed -= new ElapsedEventHandler(_AnimationCompletedTimer_Elapsed);
-                _AnimationCompletedTimer.Elapsed += new ElapsedEventHandler(_AnimationCompletedTimer_Elapsed);
                 _AnimationCompletedTimer.Start();
             }
 
