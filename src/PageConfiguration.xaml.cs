@@ -240,7 +240,7 @@ namespace MultiMediaCenter
       // selected.
       for(int n=5; n<61;n++)
       {
-        ComboBoxItem comboboxItem = new ComboBoxItem { Content = (n).ToString(),Tag = n};
+        ComboBoxItem comboboxItem = new ComboBoxItem { Content = n.ToString(),Tag = n};
         if(n == StateNavigator.Configuration.ScreensaverWaitMinutes)
         {
           comboboxItem.IsSelected = true;
@@ -708,7 +708,7 @@ namespace MultiMediaCenter
       {
         return;
       }
-      var folders = directories.Cast<string>().OrderBy(s => s);
+      var folders = directories.OrderBy(s => s);
       ListBoxChooseFolderDrives.Items.Clear();
 
       // Directory.GetParent returns null for a drive root. Its ".." then gets an empty Tag, which

@@ -371,8 +371,7 @@ namespace MultiMediaCenter
         private double GetSize(double angle)
         {
             // 270 gives size 1; an angle 180 degrees off gives 1/3.
-            double distFrom270 = (270d - GetDistanceFrom270(angle)) / 270d;
-            return distFrom270;
+            return (270d - GetDistanceFrom270(angle)) / 270d;
         }
 
         private double GetOpacity(UIElement element, double angle)

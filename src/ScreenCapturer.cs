@@ -77,17 +77,17 @@ namespace MultiMediaCenter
             Graphics g1 = Graphics.FromHdc(intPtrDC);
             // Graphics.FromHdc and GetHdc must be paired in this order. ReleaseHdc must run before
             // the bitmap is converted, or GDI+ still holds the bitmap's DC.
-            Bitmap MyBitmap = new Bitmap(width, height, g1);
+            Bitmap bitmap = new Bitmap(width, height, g1);
 
-            Graphics g2 = Graphics.FromImage(MyBitmap);
+            Graphics g2 = Graphics.FromImage(bitmap);
             intPtrDesk = g1.GetHdc();
             intPtrBitmap = g2.GetHdc();
 
             /* Screen capturing */
-            int rop2Copypen = 0x00CC0020;
-            // rop2Copypen is passed as BitBlt's raster operation. The BitBlt return value is
+            int srcCopy = 0x00CC0020;
+            // srcCopy is passed as BitBlt's raster operation. The BitBlt return value is
             // ignored, so a failed copy yields an empty bitmap with no error.
-            BitBlt(intPtrBitmap, 0, 0, width, height, intPtrDesk, 0, 0, rop2Copypen);
+            BitBlt(intPtrBitmap, 0, 0, width, height, intPtrDesk, 0, 0, srcCopy);
 
             g1.ReleaseHdc(intPtrDesk);
             g2.ReleaseHdc(intPtrBitmap);
@@ -95,8 +95,8 @@ namespace MultiMediaCenter
             g1.Dispose();
             DeleteDC(intPtrDC);
 
-            BitmapImage result = Utility.ConvertBitmapToBitmapImage(MyBitmap);
-            MyBitmap.Dispose();
+            BitmapImage result = Utility.ConvertBitmapToBitmapImage(bitmap);
+            bitmap.Dispose();
             return result;
         }
     }

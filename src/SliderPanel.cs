@@ -69,12 +69,12 @@ namespace MultiMediaCenter
         /// handlers only touch plain fields; the speed-up is changed under a lock on its timer.
         /// </summary>
         Timer _speedUpAnimationTimer = new Timer(500);
-        Timer _AnimationCompletedTimer = new Timer();
+        Timer _animationCompletedTimer = new Timer();
         public SliderPanel()
             : base()
         {
             _speedUpAnimationTimer.Elapsed += SpeedUpAnimationTimer_Elapsed;
-            _AnimationCompletedTimer.Elapsed += _AnimationCompletedTimer_Elapsed;
+            _animationCompletedTimer.Elapsed += AnimationCompletedTimer_Elapsed;
 
             Background = Brushes.Transparent;
         }
@@ -446,7 +446,7 @@ namespace MultiMediaCenter
 
             _animating = true;
             double freeWidth = _ourSize.Width - this.ItemGap * childList.Count;
-            double GapForSingles = freeWidth / NumberOfVisibleItems;
+            double gapForSingles = freeWidth / NumberOfVisibleItems;
             UIElement before = null;
             UIElement selected = null;
             UIElement after = null;
@@ -484,21 +484,20 @@ namespace MultiMediaCenter
                 numUnits += (relativeBigSize - 1);
 
             // With relativeBigSize 3 and lastScaleX 0.5, numUnits is 4. With 9 visible this gives
-            // 18/13 ≈ 1.385 for both normalScaleX and selectedScaleX, 27/13 ≈ 2.077 for
-            // normalScaleY, and 9/13 ≈ 0.692 for selectedScaleY. The loop below uses these names
-            // crosswise: the selected child gets normalScaleY, and its neighbours get about 1.385.
-            double normalScaleX = (NumberOfVisibleItems * (1 + (relativeBigSize -1) * (1 - lastScaleX))) / (NumberOfVisibleItems + numUnits);
-            double normalScaleY = (relativeBigSize * NumberOfVisibleItems) / (NumberOfVisibleItems + numUnits );
+            // 18/13 ≈ 1.385 for both beforeScale and afterScale, 27/13 ≈ 2.077 for selectedScale,
+            // and 9/13 ≈ 0.692 for normalScale.
+            double beforeScale = (NumberOfVisibleItems * (1 + (relativeBigSize -1) * (1 - lastScaleX))) / (NumberOfVisibleItems + numUnits);
+            double selectedScale = (relativeBigSize * NumberOfVisibleItems) / (NumberOfVisibleItems + numUnits );
 
-            double selectedScaleX = (NumberOfVisibleItems * (1 + (relativeBigSize - 1) * lastScaleX)) / (NumberOfVisibleItems + numUnits);
-            double selectedScaleY = (NumberOfVisibleItems) / (NumberOfVisibleItems + numUnits);
+            double afterScale = (NumberOfVisibleItems * (1 + (relativeBigSize - 1) * lastScaleX)) / (NumberOfVisibleItems + numUnits);
+            double normalScale = (NumberOfVisibleItems) / (NumberOfVisibleItems + numUnits);
             xPos = 0;
             // With fewer children than slots, the row is shifted right by half the empty slots so
             // it sits centered.
-            if (Children.Count < (int)NumberOfVisibleItems)
+            if (Children.Count < NumberOfVisibleItems)
             {
-                double numEmpties = ((int)NumberOfVisibleItems - Children.Count) / 2.0;
-                xPos = GapForSingles * selectedScaleY * numEmpties;
+                double numEmpties = (NumberOfVisibleItems - Children.Count) / 2.0;
+                xPos = gapForSingles * normalScale * numEmpties;
             }
 
             // This is the slide duration, shortened by the accumulated speed-up.
@@ -534,20 +533,20 @@ namespace MultiMediaCenter
             {
                 child.Visibility = System.Windows.Visibility.Visible;
 
-                double scale = selectedScaleY;
+                double scale = normalScale;
 
                 if (child == before)
-                    scale = normalScaleX;
+                    scale = beforeScale;
                 else if (child == selected)
-                    scale = normalScaleY;
+                    scale = selectedScale;
                 else if (child == after)
-                    scale = selectedScaleX;
+                    scale = afterScale;
 
-                // Normalises each child to the GapForSingles slot width before applying its
+                // Normalises each child to the gapForSingles slot width before applying its
                 // relative scale, so items of any width take comparable space; a child with no
                 // width yet keeps its relative scale.
                 if (child.DesiredSize.Width > 0)
-                    scale = scale * (GapForSingles / child.DesiredSize.Width);
+                    scale = scale * (gapForSingles / child.DesiredSize.Width);
 
                 if (Children.Count == 1)
                     xPos = _ourSize.Width / 2 - selected.DesiredSize.Width * scale / 2;
@@ -563,11 +562,11 @@ namespace MultiMediaCenter
             {
                 UIElement beforeChild = BeforeChild;
                 if (beforeChild != null)
-                    AnimateTo(beforeChild, 0, -beforeChild.DesiredSize.Width, (_ourSize.Height - beforeChild.DesiredSize.Height) / 2, selectedScaleY, 0, false);
+                    AnimateTo(beforeChild, 0, -beforeChild.DesiredSize.Width, (_ourSize.Height - beforeChild.DesiredSize.Height) / 2, normalScale, 0, false);
 
                 UIElement afterChild = AfterChild;
                 if (afterChild != null)
-                    AnimateTo(afterChild, 0, xPos + 500, (_ourSize.Height - afterChild.DesiredSize.Height) / 2, selectedScaleY, 0, false);
+                    AnimateTo(afterChild, 0, xPos + 500, (_ourSize.Height - afterChild.DesiredSize.Height) / 2, normalScale, 0, false);
             }
         }
 
@@ -624,16 +623,16 @@ namespace MultiMediaCenter
             // whose handler the constructor attaches, clears _animating.
             if (isLastAnimation == true)
             {
-                _AnimationCompletedTimer.Interval = duration;
-                _AnimationCompletedTimer.Start();
+                _animationCompletedTimer.Interval = duration;
+                _animationCompletedTimer.Start();
             }
 
             return animation;
         }
 
-        private void _AnimationCompletedTimer_Elapsed(object sender, ElapsedEventArgs e)
+        private void AnimationCompletedTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            _AnimationCompletedTimer.Stop();
+            _animationCompletedTimer.Stop();
             _animating = false;
         }
         #endregion

@@ -135,7 +135,7 @@ namespace MultiMediaCenter
         int newHeight = (int)maxHeight;
         // The multiplication is done in int, so it can overflow when the pixel width times the
         // target height exceeds int.MaxValue.
-        int newWidth = (int)((img.PixelWidth * newHeight) / oldHeight);
+        int newWidth = (img.PixelWidth * newHeight) / oldHeight;
         double scaleX = (double)newWidth / (double)oldWidth;
         double scaleY = (double)newHeight / (double)oldHeight;
 
@@ -209,7 +209,7 @@ namespace MultiMediaCenter
         int newHeight = (int)maxHeight;
         // The scale is computed from the unrotated frame, so for a quarter turn the on-screen
         // height is newWidth, not maxHeight.
-        int newWidth = (int)((img.PixelWidth * newHeight) / oldHeight);
+        int newWidth = (img.PixelWidth * newHeight) / oldHeight;
         double scaleX = (double)newWidth / (double)oldWidth;
         double scaleY = (double)newHeight / (double)oldHeight;
 
@@ -317,7 +317,7 @@ namespace MultiMediaCenter
     public static string MillisecondsToDisplayString(double milliseconds)
     {
       var time = TimeSpan.FromMilliseconds(milliseconds);
-      return string.Format("{0}:{1:00}:{2:00}", time.Hours, time.Minutes, time.Seconds); ;
+      return string.Format("{0}:{1:00}:{2:00}", time.Hours, time.Minutes, time.Seconds);
     }
 
     /// <summary>
@@ -434,13 +434,11 @@ namespace MultiMediaCenter
     /// </summary>
     public static string LoadUrlAsText(string url, System.Text.Encoding encoding)
     {
-      var desktopRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
-      using (var desktopResponse = (System.Net.HttpWebResponse)desktopRequest.GetResponse())
-      using (System.IO.StreamReader desktopReader = new System.IO.StreamReader(desktopResponse.GetResponseStream(), encoding))
+      var request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
+      using (var response = (System.Net.HttpWebResponse)request.GetResponse())
+      using (System.IO.StreamReader reader = new System.IO.StreamReader(response.GetResponseStream(), encoding))
       {
-        var result = desktopReader.ReadToEnd();
-
-        return result;
+        return reader.ReadToEnd();
       }
     }
 

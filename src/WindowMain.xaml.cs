@@ -48,19 +48,19 @@ namespace MultiMediaCenter
 
         private RemoteControlDevice _remote = new RemoteControlDevice();
 
-        private RemoteControlDevice.RemoteControlDeviceEventHandler _lastRemoveButtonPressedHandler;
+        private RemoteControlDevice.RemoteControlDeviceEventHandler _lastRemoteButtonPressedHandler;
         /// <summary>
         /// Only one button handler is attached at a time: the previously added handler is removed
         /// before the new one is added.
         /// </summary>
         public void AddRemoteButtonPressedEvent(RemoteControlDevice.RemoteControlDeviceEventHandler handler)
         {
-            if (_lastRemoveButtonPressedHandler != null)
+            if (_lastRemoteButtonPressedHandler != null)
             {
-                _remote.ButtonPressed -= _lastRemoveButtonPressedHandler;
+                _remote.ButtonPressed -= _lastRemoteButtonPressedHandler;
             }
             _remote.ButtonPressed += handler;
-            _lastRemoveButtonPressedHandler = handler;
+            _lastRemoteButtonPressedHandler = handler;
         }
     }
 }
