@@ -1,4 +1,3 @@
-using Orthogonal.NTag;
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -125,16 +125,16 @@ namespace MultiMediaCenter
         {
             if (_subtitle != null)
             {
-                long micoSecs = (long)this.Position;
+                long millisecs = (long)this.Position;
 
                 // With no current line, the lookup starts from the current position, for example
                 // after the last line was passed or after a seek.
                 if (_subtitleLine == null)
                 {
-                    _subtitleLine = _subtitle.GetNext(micoSecs);
+                    _subtitleLine = _subtitle.GetNext(millisecs);
                 }
 
-                if (_subtitleLine != null && _subtitleLine.From <= micoSecs && _subtitleLine.To >= micoSecs)
+                if (_subtitleLine != null && _subtitleLine.From <= millisecs && _subtitleLine.To >= millisecs)
                 {
                     // Tag holds the text now on screen, so the panel is rebuilt only when the text
                     // changes and not on every tick. Tag must never be null; Start sets it to an
@@ -170,7 +170,7 @@ namespace MultiMediaCenter
 
                     // Move on only when the current line has ended. A line still waiting to start
                     // is kept.
-                    if (_subtitleLine != null && _subtitleLine.To < micoSecs)
+                    if (_subtitleLine != null && _subtitleLine.To < millisecs)
                     {
                         _subtitleLine = _subtitle.GetNext();
                     }
@@ -250,8 +250,6 @@ namespace MultiMediaCenter
                 using (Stream stm = File.Create(fileName))
                 {
                     jpegEncoder.Save(stm);
-                    stm.Close();
-                    stm.Dispose();
                 }
 
                 if (SaveScreenCapHandler != null)
@@ -413,9 +411,9 @@ namespace MultiMediaCenter
             this.ContextMenu = MakeContextMenu();
 
             mediaPlayer.Play();
-            // MediaOpened2 stays attached until EndVideoPlayer removes it, so Play is called again
-            // every time a new source opens.
-            mediaPlayer.MediaOpened += new RoutedEventHandler(MediaOpened2);
+            // PlayWhenMediaOpened stays attached until EndVideoPlayer removes it, so Play is called
+            // again every time a new source opens.
+            mediaPlayer.MediaOpened += new RoutedEventHandler(PlayWhenMediaOpened);
 
             StackPanelSubtitle.Margin = new Thickness(0, 0, 0, StateNavigator.Configuration.Video.SubtitleMarginBottom);
 
@@ -447,9 +445,9 @@ namespace MultiMediaCenter
             {
                 if (!string.IsNullOrEmpty(_subtitle.DefaultSubtitleFileName))
                 {
-                    string x = System.IO.Path.GetFileName(_subtitle.DefaultSubtitleFileName);
+                    string fileName = System.IO.Path.GetFileName(_subtitle.DefaultSubtitleFileName);
 
-                    mi = Utility.MakeMenuItem("Use subtitle " + x);
+                    mi = Utility.MakeMenuItem("Use subtitle " + fileName);
                     mi.Click += delegate
                     {
                         UseSubtitle(_subtitle.DefaultSubtitleFileName);
@@ -540,10 +538,10 @@ namespace MultiMediaCenter
 
         private string GetSubtitleNameFromTwoLetterIsoLanguageName(string twoLetterIsoLanguageName)
         {
-            string x = this.PlayingFileName.Substring(0, this.PlayingFileName.Length - System.IO.Path.GetExtension(this.PlayingFileName).Length);
+            string baseName = this.PlayingFileName.Substring(0, this.PlayingFileName.Length - System.IO.Path.GetExtension(this.PlayingFileName).Length);
 
             // For example, "C:\v\movie.avi" with "en" gives "C:\v\movie.en.srt".
-            string srtFile = x + "." + twoLetterIsoLanguageName + ".srt";
+            string srtFile = baseName + "." + twoLetterIsoLanguageName + ".srt";
 
             return srtFile;
         }
@@ -571,7 +569,7 @@ namespace MultiMediaCenter
 
         #endregion
 
-        void MediaOpened2(object sender, RoutedEventArgs e)
+        void PlayWhenMediaOpened(object sender, RoutedEventArgs e)
         {
             mediaPlayer.Play();
         }
@@ -768,11 +766,11 @@ namespace MultiMediaCenter
                 }
                 else if (e.Button == MediaCenterButton.Digit1)
                 {
-                    string x = _subtitle.DefaultSubtitleFileName;
-                    if (x != null)
+                    string defaultFileName = _subtitle.DefaultSubtitleFileName;
+                    if (defaultFileName != null)
                     {
-                        UseSubtitle(x);
-                        ShowTitle("Use subtitle " + System.IO.Path.GetFileName(x));
+                        UseSubtitle(defaultFileName);
+                        ShowTitle("Use subtitle " + System.IO.Path.GetFileName(defaultFileName));
                     }
                     else if (_subtitle.AvailableSubtitles.Count > 0)
                     {
@@ -998,7 +996,7 @@ namespace MultiMediaCenter
 
             // Detached here so a later Start on the same page does not fire these handlers twice.
             mediaPlayer.MediaEnded -= new RoutedEventHandler(WMP_MediaEnded);
-            mediaPlayer.MediaOpened -= new RoutedEventHandler(this.MediaOpened2);
+            mediaPlayer.MediaOpened -= new RoutedEventHandler(this.PlayWhenMediaOpened);
 
             _playlist = null;
             _playlistIndex = 0;
