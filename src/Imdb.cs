@@ -116,10 +116,10 @@ namespace MultiMediaCenter
                     // This assumes the rating has exactly one digit after the point, since k + 2
                     // ends the rating and k + 3 starts the title.
                     rx = rx.Substring(0, k + 2);
-                    int year = title.IndexOf("(" + y.ToString() + ")");
-                    if (year > 0)
+                    int yearIndex = title.IndexOf("(" + y.ToString() + ")");
+                    if (yearIndex > 0)
                     {
-                      title = title.Substring(0, year + 6);
+                      title = title.Substring(0, yearIndex + 6);
                       list.Add(title + "|" + rx);
                     }
                   }
@@ -161,10 +161,10 @@ Name                                               Genre
             {
               string title = rx.Substring(0, j);
               rx = rx.Substring(j + 1);
-              int year = title.IndexOf("(" + y.ToString() + ")");
-              if (year > 0)
+              int yearIndex = title.IndexOf("(" + y.ToString() + ")");
+              if (yearIndex > 0)
               {
-                title = title.Substring(0, year + 6);
+                title = title.Substring(0, yearIndex + 6);
                 list.Add(title + "|" + rx);
               }
             }
@@ -303,10 +303,10 @@ Name                                               Genre
                     {
                       if (!title.StartsWith("\""))
                       {
-                        int year = title.IndexOf("(" + y.ToString() + ")");
-                        if (year > 0)
+                        int yearIndex = title.IndexOf("(" + y.ToString() + ")");
+                        if (yearIndex > 0)
                         {
-                          title = title.Substring(0, year + 6);
+                          title = title.Substring(0, yearIndex + 6);
                           directors.Add(title + "|" + director);
                         }
                       }
@@ -324,10 +324,10 @@ Name                                               Genre
                   {
                     if (!title.StartsWith("\""))
                     {
-                      int year = title.IndexOf("(" + y.ToString() + ")");
-                      if (year > 0)
+                      int yearIndex = title.IndexOf("(" + y.ToString() + ")");
+                      if (yearIndex > 0)
                       {
-                        title = title.Substring(0, year + 6);
+                        title = title.Substring(0, yearIndex + 6);
                         directors.Add(title + "|" + director);
                       }
                     }
@@ -386,10 +386,10 @@ Name                                               Genre
                     {
                       if (!title.StartsWith("\""))
                       {
-                        int year = title.IndexOf("(" + y.ToString() + ")");
-                        if (year > 0)
+                        int yearIndex = title.IndexOf("(" + y.ToString() + ")");
+                        if (yearIndex > 0)
                         {
-                          title = title.Substring(0, year + 6);
+                          title = title.Substring(0, yearIndex + 6);
                           directors.Add(title + "|" + actor);
                         }
                       }
@@ -407,10 +407,10 @@ Name                                               Genre
                   {
                     if (!title.StartsWith("\""))
                     {
-                      int year = title.IndexOf("(" + y.ToString() + ")");
-                      if (year > 0)
+                      int yearIndex = title.IndexOf("(" + y.ToString() + ")");
+                      if (yearIndex > 0)
                       {
-                        title = title.Substring(0, year + 6);
+                        title = title.Substring(0, yearIndex + 6);
                         directors.Add(title + "|" + actor);
                       }
                     }
@@ -472,10 +472,10 @@ Name                                               Genre
                 int y = GetYearFromTitleString(movie);
                 if (y > ImdbFromYear)
                 {
-                  int year = movie.IndexOf("(" + y.ToString() + ")");
-                  if (year > 0)
+                  int yearIndex = movie.IndexOf("(" + y.ToString() + ")");
+                  if (yearIndex > 0)
                   {
-                    movie = movie.Substring(0, year + 6);
+                    movie = movie.Substring(0, yearIndex + 6);
                     plots.Add(movie + "|" + plot.ToString().Trim());
                   }
                 }
@@ -816,15 +816,14 @@ Name                                               Genre
       }
 
       MovieItem m = new MovieItem();
-      string fileMovie = titleWithYear;
-      int year = fileMovie.LastIndexOf(" ");
-      if (fileMovie.Length > year + 5)
+      int lastSpace = titleWithYear.LastIndexOf(" ");
+      if (titleWithYear.Length > lastSpace + 5)
       {
-        m.Title = fileMovie.Substring(0, year).Trim();
-        m.Year = fileMovie.Substring(year + 2, 4);
-        m.Genre = GetGenres(fileMovie);
-        m.ImdbRating = GetRating(fileMovie);
-        string directorsCombined = GetDirectors(fileMovie);
+        m.Title = titleWithYear.Substring(0, lastSpace).Trim();
+        m.Year = titleWithYear.Substring(lastSpace + 2, 4);
+        m.Genre = GetGenres(titleWithYear);
+        m.ImdbRating = GetRating(titleWithYear);
+        string directorsCombined = GetDirectors(titleWithYear);
         if (!string.IsNullOrEmpty(directorsCombined))
         {
           // Multiple credits for one title were joined with "/" when loaded, so they are split
@@ -835,15 +834,15 @@ Name                                               Genre
           }
         }
 
-        string actos = GetActors(fileMovie);
-        if (!string.IsNullOrEmpty(actos))
+        string actors = GetActors(titleWithYear);
+        if (!string.IsNullOrEmpty(actors))
         {
-          foreach (var actor in actos.Split('/'))
+          foreach (var actor in actors.Split('/'))
           {
             m.Actors.Add(actor);
           }
         }
-        string actresses = GetActresses(fileMovie);
+        string actresses = GetActresses(titleWithYear);
         if (!string.IsNullOrEmpty(actresses))
         {
           foreach (var actress in actresses.Split('/'))
@@ -851,7 +850,7 @@ Name                                               Genre
             m.Actresses.Add(actress);
           }
         }
-        m.Plot = GetPlot(fileMovie);
+        m.Plot = GetPlot(titleWithYear);
         return m;
       }
       return null;
@@ -885,11 +884,11 @@ Name                                               Genre
       }
       var sorted = from s in _movies where s.ToLower().Contains(title) orderby s select s;
 
-      int year;
+      int lastSpace;
       foreach (string s in sorted)
       {
-        year = s.LastIndexOf(" ");
-        if (s.Length > year + 5)
+        lastSpace = s.LastIndexOf(" ");
+        if (s.Length > lastSpace + 5)
         {
           list.Add(s);
         }

@@ -200,7 +200,7 @@ namespace MultiMediaCenter
             mit = Utility.MakeMenuItem("Show never played");
             mit.Click += delegate
             {
-                ShowNewerPlayed(MakeMovieRoot("Never played"));
+                ShowNeverPlayed(MakeMovieRoot("Never played"));
             };
             miOrder.Items.Add(mit);
 
@@ -646,7 +646,7 @@ return _root;
             AddElementsToMoviesPanel(root, true);
         }
 
-        private void ShowNewerPlayed(MovieItem root)
+        private void ShowNeverPlayed(MovieItem root)
         {
             var list = from i in GetActiveMovieList().GetMovieItems()
                        where i.LastPlayed.HasValue == false
@@ -962,16 +962,16 @@ return _root;
                            };
             sp.Children.Add(order);
 
-            Button play = Utility.GetMMCButton("Open folder");
+            Button openFolder = Utility.GetMMCButton("Open folder");
             if (item.IsFile)
             {
-                play.Content = "Open containing folder";
+                openFolder.Content = "Open containing folder";
             }
-            play.Click += delegate
+            openFolder.Click += delegate
                           {
                               OpenMovieItemFolder(item);
                           };
-            sp.Children.Add(play);
+            sp.Children.Add(openFolder);
 
             GridPopupContent.Children.Add(sp);
 
@@ -1083,7 +1083,7 @@ return _root;
             button = Utility.GetMMCButton("Show never played");
             button.Click += delegate
                           {
-                              ShowNewerPlayed(MakeMovieRoot("Never played"));
+                              ShowNeverPlayed(MakeMovieRoot("Never played"));
                           };
             sp.Children.Add(button);
             panel.Children.Add(sp);
@@ -1437,8 +1437,7 @@ return _root;
             XmlSerializer xmlSerializer = new XmlSerializer(typeof(MovieItem));
             using (TextReader textReader = new StreamReader(fileName))
             {
-                MovieItem root = (MovieItem)xmlSerializer.Deserialize(textReader);
-                return root;
+                return (MovieItem)xmlSerializer.Deserialize(textReader);
             }
         }
 
@@ -1842,14 +1841,14 @@ return _root;
             {
                 // The view being left is remembered so that its entry gets selected again in the
                 // parent view.
-                MovieItem lastItem2 = (MovieItem)((Button)StackPanelNavigation.Children[StackPanelNavigation.Children.Count - 1]).Tag;
+                MovieItem lastItem = (MovieItem)((Button)StackPanelNavigation.Children[StackPanelNavigation.Children.Count - 1]).Tag;
                 StackPanelNavigation.Children.RemoveAt(StackPanelNavigation.Children.Count - 1);
 
                 // When only "Menu" remains after removal, the parent view is the library root,
                 // which has no crumb of its own at that point.
                 if (StackPanelNavigation.Children.Count == 1)
                 {
-                    AddElementsToPanelMovies(_root, false, lastItem2);
+                    AddElementsToPanelMovies(_root, false, lastItem);
                 }
                 else
                 {
@@ -1858,7 +1857,7 @@ return _root;
                     Button button = element as Button;
                     if (button != null)
                     {
-                        AddElementsToPanelMovies((MovieItem)button.Tag, false, lastItem2);
+                        AddElementsToPanelMovies((MovieItem)button.Tag, false, lastItem);
                     }
                 }
             }
@@ -2010,7 +2009,7 @@ return _root;
             {
                 if (item.ResumeFromDate.Value.AddDays(5) >= DateTime.Now)
                 {
-                    if (item.ResumePosition.Value > 1000*1)
+                    if (item.ResumePosition.Value > 1000)
                     {
                         return true;
                     }
@@ -2094,11 +2093,11 @@ return _root;
         {
             // The sender text carries two paths joined by '?': the thumbnail path first and the
             // media file second. Any other shape is ignored.
-            string[] filNames = sender.ToString().Split('?');
-            if (filNames.Length == 2)
+            string[] fileNames = sender.ToString().Split('?');
+            if (fileNames.Length == 2)
             {
-                string thumbnailRelativeFileName = filNames[0];
-                string mediaFileName = filNames[1];
+                string thumbnailRelativeFileName = fileNames[0];
+                string mediaFileName = fileNames[1];
 
                 if (File.Exists(thumbnailRelativeFileName) && File.Exists(mediaFileName))
                 {
