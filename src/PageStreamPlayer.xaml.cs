@@ -18,8 +18,7 @@ namespace MultiMediaCenter
   public partial class PageStreamPlayer : Page 
   {
     /// <summary>
-    /// Set only by Pause and cleared only by Play, so Stop leaves it unchanged and Space after Stop
-    /// calls Pause rather than Play.
+    /// Set by Pause and Stop and cleared only by Play, so Space after Stop calls Play.
     /// </summary>
     bool _isPaused;
 
@@ -27,7 +26,7 @@ namespace MultiMediaCenter
     int _playlistIndex;
 
     /// <summary>
-    /// Contructor
+    /// Constructor
     /// </summary>
     public PageStreamPlayer()
     {
@@ -265,7 +264,7 @@ namespace MultiMediaCenter
         {
           Duration duration = MediaElementStreamPlayer.NaturalDuration;
           if (duration.HasTimeSpan)
-            return MediaElementStreamPlayer.NaturalDuration.TimeSpan.TotalMilliseconds;
+            return duration.TimeSpan.TotalMilliseconds;
         }
         return 0;
       }

@@ -225,7 +225,7 @@ namespace MultiMediaCenter
         {
             var marginHide = new Thickness(50, -(ActualHeight + 50), 50, ActualHeight);
             var hideCommands = new ThicknessAnimation(marginHide, TimeSpan.FromSeconds(0.3));
-            hideCommands.Completed += HidePhotoPopupCommandsCompleted;
+            hideCommands.Completed += HideMediaPopupCommandsCompleted;
             if (postEvent != null)
             {
                 hideCommands.Completed += postEvent;
@@ -233,7 +233,7 @@ namespace MultiMediaCenter
             GridMediaPopupCommands.BeginAnimation(MarginProperty, hideCommands);
         }
 
-        private void HidePhotoPopupCommandsCompleted(object sender, EventArgs e)
+        private void HideMediaPopupCommandsCompleted(object sender, EventArgs e)
         {
             GridMediaPopupCommands.Visibility = Visibility.Hidden;
         }
@@ -330,19 +330,19 @@ namespace MultiMediaCenter
         #endregion
 
         /// <summary>
-        /// Replaces all tiles with the children of movieItem sorted by title. When lastMovieItem is
+        /// Replaces all tiles with the children of parentItem sorted by title. When lastItem is
         /// given, the tile for it is selected, so going back keeps the place; otherwise the first
         /// tile is selected.
         /// </summary>
-        private void AddElementsToMediaPanel(StreamingItem movieItem, bool addToNavigation, StreamingItem lastMovieItem)
+        private void AddElementsToMediaPanel(StreamingItem parentItem, bool addToNavigation, StreamingItem lastItem)
         {
 
             PanelMedia.Children.Clear();
-            var keys = movieItem.Children.OrderBy(item => item.Title);
+            var sortedItems = parentItem.Children.OrderBy(item => item.Title);
 
-            foreach (var streamingItem in keys)
+            foreach (var streamingItem in sortedItems)
             {
-                Grid gridMovie = new Grid();
+                Grid gridItem = new Grid();
 
                 Rectangle rectangle = new Rectangle();
                 rectangle.Margin = new Thickness(2, 2, 2, 2);
@@ -350,7 +350,7 @@ namespace MultiMediaCenter
                 rectangle.RadiusY = 10;
                 rectangle.Fill = (SolidColorBrush)FindResource("SolidBrushPopupBackground");
 
-                gridMovie.Children.Add(rectangle);
+                gridItem.Children.Add(rectangle);
 
                 StackPanel stackPanel = new StackPanel();
                 stackPanel.Margin = new Thickness(5, 5, 5, 5);
@@ -386,17 +386,17 @@ namespace MultiMediaCenter
                 label.VerticalAlignment = VerticalAlignment.Bottom;
                 stackPanel.Children.Add(label);
 
-                gridMovie.Children.Add(stackPanel);
+                gridItem.Children.Add(stackPanel);
 
-                gridMovie.Tag = streamingItem;
+                gridItem.Tag = streamingItem;
 
                 Border border = new Border();
                 border.BorderBrush = new SolidColorBrush(Color.FromRgb(250, 250, 250));
                 border.BorderThickness = new Thickness(2);
                 border.CornerRadius = new CornerRadius(10);
-                gridMovie.Children.Add(border);
+                gridItem.Children.Add(border);
 
-                gridMovie.MouseLeftButtonDown += PanelMediaElement_MouseLeftButtonDown;
+                gridItem.MouseLeftButtonDown += PanelMediaElement_MouseLeftButtonDown;
 
                 // Scales the label to the thumbnail width, e.g. a 200 wide image and an 80 wide
                 // label make the font 2.5 times larger. It is then reduced so the label is at most
@@ -423,12 +423,12 @@ namespace MultiMediaCenter
                     }
                 }
 
-                PanelMedia.Children.Add(gridMovie);
+                PanelMedia.Children.Add(gridItem);
             }
 
             StreamingItem smi;
 
-            if (lastMovieItem == null)
+            if (lastItem == null)
             {
                 if (PanelMedia.Children.Count > 0)
                 {
@@ -441,7 +441,7 @@ namespace MultiMediaCenter
                 foreach (Grid grid in PanelMedia.Children)
                 {
                     smi = (StreamingItem)grid.Tag;
-                    if (smi == lastMovieItem)
+                    if (smi == lastItem)
                     {
                         PanelMedia.SelectedIndex = index;
                         break;
@@ -453,8 +453,8 @@ namespace MultiMediaCenter
 
             if (addToNavigation)
             {
-                Button button = Utility.GetMMCButton(movieItem.Title);
-                button.Tag = movieItem;
+                Button button = Utility.GetMMCButton(parentItem.Title);
+                button.Tag = parentItem;
                 button.Click += NavigationButton_Click;
                 button.Focusable = false;
                 StackPanelNavigation.Children.Add(button);
@@ -524,8 +524,8 @@ namespace MultiMediaCenter
                 {
                     StackPanelNavigation.Children.RemoveAt(StackPanelNavigation.Children.Count - 1);
                 }
-                StreamingItem movieItem = (StreamingItem)(sender as Button).Tag;
-                AddElementsToMediaPanel(movieItem, false);
+                StreamingItem crumbItem = (StreamingItem)(sender as Button).Tag;
+                AddElementsToMediaPanel(crumbItem, false);
             }
         }
 
@@ -552,9 +552,7 @@ namespace MultiMediaCenter
             // The reader is closed also when Deserialize throws.
             using (TextReader reader = new StreamReader(StreamingItem.CacheXmlFile))
             {
-                var folder = (StreamingItem)deserializer.Deserialize(reader);
-
-                return folder;
+                return (StreamingItem)deserializer.Deserialize(reader);
             }
         }
 
@@ -623,7 +621,7 @@ namespace MultiMediaCenter
             else
             {
                 // Item of the crumb being removed, used to reselect its tile in the parent.
-                StreamingItem lastMovieItem =
+                StreamingItem lastItem =
                     (StreamingItem)(StackPanelNavigation.Children[StackPanelNavigation.Children.Count - 1] as Button).Tag;
 
                 StackPanelNavigation.Children.RemoveAt(StackPanelNavigation.Children.Count - 1);
@@ -631,7 +629,7 @@ namespace MultiMediaCenter
                 // out above, so the else branch runs for deeper levels.
                 if (StackPanelNavigation.Children.Count == 1)
                 {
-                    AddElementsToMediaPanel(_root, false, lastMovieItem);
+                    AddElementsToMediaPanel(_root, false, lastItem);
                 }
                 else
                 {
@@ -639,7 +637,7 @@ namespace MultiMediaCenter
                     Button buttonNext = element as Button;
                     if (buttonNext != null)
                     {
-                        AddElementsToMediaPanel((StreamingItem)buttonNext.Tag, false, lastMovieItem);
+                        AddElementsToMediaPanel((StreamingItem)buttonNext.Tag, false, lastItem);
                     }
                 }
             }

@@ -27,32 +27,32 @@ namespace MultiMediaCenter.Classes.StreamScrapers
             string text = Utility.LoadUrlAsText("http://www.dr.dk/odp/default.aspx?template=flad_alle_programserier", System.Text.Encoding.UTF8);
 
             string programTitle = @"<div class=""programTitle"">";
-            string directDownlaodString = @"<a href=""default.aspx?template=flad_programserie&amp;guid=";
+            string directDownloadString = @"<a href=""default.aspx?template=flad_programserie&amp;guid=";
             string directDownload = string.Empty;
-            string idock = string.Empty;
-            string lastDk = string.Empty;
+            string title = string.Empty;
+            string lastUrl = string.Empty;
             // Each pass cuts the text past the matched link, so the loop ends once no series link
             // remains.
-            while (text.Contains(directDownlaodString))
+            while (text.Contains(directDownloadString))
             {
                 // The title search runs on the remaining text, so it picks the next title after
-                // the previous link; if none is left, the previous value of idock is reused.
+                // the previous link; if none is left, the previous value of title is reused.
                 if (text.Contains(programTitle))
                 {
-                    idock = text.Substring(text.IndexOf(programTitle) + programTitle.Length);
-                    if (idock.Contains("<"))
+                    title = text.Substring(text.IndexOf(programTitle) + programTitle.Length);
+                    if (title.Contains("<"))
                     {
-                        idock = idock.Substring(0, idock.IndexOf("<"));
+                        title = title.Substring(0, title.IndexOf("<"));
                     }
                 }
 
-                if (text.Contains(directDownlaodString))
+                if (text.Contains(directDownloadString))
                 {
-                    StreamingItem directStream = new StreamingItem { Title = idock };
+                    StreamingItem directStream = new StreamingItem { Title = title };
                     // Holds everything after the link prefix; the guid is cut at the first double
                     // quote below, and a link with no closing quote is skipped.
-                    directDownload = prefix + text.Substring(text.IndexOf(directDownlaodString) + directDownlaodString.Length);
-                    text = text.Substring(text.IndexOf(directDownlaodString) + directDownlaodString.Length);
+                    directDownload = prefix + text.Substring(text.IndexOf(directDownloadString) + directDownloadString.Length);
+                    text = text.Substring(text.IndexOf(directDownloadString) + directDownloadString.Length);
                     if (directDownload.Contains(@""""))
                     {
                         directDownload = directDownload.Substring(0, directDownload.IndexOf(@""""));
@@ -72,11 +72,11 @@ namespace MultiMediaCenter.Classes.StreamScrapers
                                 // The date span becomes a space before cutting at the next tag, so
                                 // a title followed by a date keeps both parts, e.g. "Show<span
                                 // class="date">12" gives "Show 12".
-                                idock = subDirect.Substring(subDirect.IndexOf(programTitle) + programTitle.Length);
-                                idock = idock.Replace(@"<span class=""date"">", " ");
-                                if (idock.Contains("<"))
+                                title = subDirect.Substring(subDirect.IndexOf(programTitle) + programTitle.Length);
+                                title = title.Replace(@"<span class=""date"">", " ");
+                                if (title.Contains("<"))
                                 {
-                                    idock = idock.Substring(0, idock.IndexOf("<"));
+                                    title = title.Substring(0, title.IndexOf("<"));
                                 }
                                 subDirect = subDirect.Substring(subDirect.IndexOf(programTitle) + programTitle.Length);
                             }
@@ -98,14 +98,14 @@ namespace MultiMediaCenter.Classes.StreamScrapers
                                     // Entities are decoded after the prefix is joined on, so a URL
                                     // copied from HTML becomes a usable query string.
                                     url = url.Replace("&amp;", "&");
-                                    // lastDk is shared across all series and only compares to the
+                                    // lastUrl is shared across all series and only compares to the
                                     // immediately previous link, so only back-to-back duplicates
                                     // are skipped.
-                                    if (url != lastDk)
+                                    if (url != lastUrl)
                                     {
-                                        directStream.Children.Add(new StreamingItem { Url = url, Title = idock});
+                                        directStream.Children.Add(new StreamingItem { Url = url, Title = title});
                                     }
-                                    lastDk = url;
+                                    lastUrl = url;
                                 }
                                 subDirect = subDirect.Substring(subDirect.IndexOf(serviceUrlDr) + serviceUrlDr.Length);
                             }
@@ -117,11 +117,11 @@ namespace MultiMediaCenter.Classes.StreamScrapers
                                     url = url.Substring(0, url.IndexOf(@""""));
                                     url = url.Replace("&amp;", "&");
                                     url = serviceUrlDebug + url;
-                                    if (url != lastDk)
+                                    if (url != lastUrl)
                                     {
-                                        directStream.Children.Add(new StreamingItem { Title = idock, Url = url });
+                                        directStream.Children.Add(new StreamingItem { Title = title, Url = url });
                                     }
-                                    lastDk = url;
+                                    lastUrl = url;
                                 }
                                 subDirect = subDirect.Substring(subDirect.IndexOf(serviceUrlDebug) + serviceUrlDebug.Length);
                             }
