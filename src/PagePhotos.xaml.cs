@@ -139,22 +139,22 @@ namespace MultiMediaCenter
             }
           }
 
-          var title = "Folder contains ";
+          var andString = "Folder contains ";
 
           if (TextBlockPhotoInfo.Text.Length > 0)
           {
-            title = " and ";
+            andString = " and ";
           }
 
           if (filesCount > 0)
           {
             if (filesCount == 1)
             {
-              TextBlockPhotoInfo.Text += title + " one photos";
+              TextBlockPhotoInfo.Text += andString + " one photos";
             }
             else
             {
-              TextBlockPhotoInfo.Text += title + filesCount + " photos";
+              TextBlockPhotoInfo.Text += andString + filesCount + " photos";
             }
           }
         }
@@ -254,13 +254,13 @@ namespace MultiMediaCenter
       AddElementsToPhotosPanel(photoItem, addToNavigation, null);
     }
 
-    private void AddElementsToPhotosPanel(PhotoItem movieItem, bool addToNavigation, PhotoItem lastMovieItem)
+    private void AddElementsToPhotosPanel(PhotoItem parentItem, bool addToNavigation, PhotoItem lastItem)
     {
       //Clear list
       PanelPhotos.Children.Clear();
 
       //Add all items
-      var query = from PhotoItem item in movieItem.Children orderby item.IsFile, (item.IsFile ? item.DateTaken.Ticks.ToString() : " " + item.Title) select item;
+      var query = from PhotoItem item in parentItem.Children orderby item.IsFile, (item.IsFile ? item.DateTaken.Ticks.ToString() : " " + item.Title) select item;
 
       foreach (var item in query)
       {
@@ -297,20 +297,20 @@ namespace MultiMediaCenter
         itemPanel.Children.Add(imageAlbum);
 
         //Create title description        
-        var labelPropoertyDescription = new Label();
-        labelPropoertyDescription.Foreground = new SolidColorBrush(System.Windows.Media.Colors.Black);
-        labelPropoertyDescription.Content = item.Title;
-        labelPropoertyDescription.FontSize = 14;
-        labelPropoertyDescription.Foreground = new SolidColorBrush(System.Windows.Media.Colors.White);
-        labelPropoertyDescription.HorizontalAlignment = HorizontalAlignment.Center;
-        labelPropoertyDescription.Margin = new Thickness(2, 2, 2, 2);
-        labelPropoertyDescription.VerticalAlignment = VerticalAlignment.Bottom;
-        itemPanel.Children.Add(labelPropoertyDescription);
+        var labelDescription = new Label();
+        labelDescription.Foreground = new SolidColorBrush(System.Windows.Media.Colors.Black);
+        labelDescription.Content = item.Title;
+        labelDescription.FontSize = 14;
+        labelDescription.Foreground = new SolidColorBrush(System.Windows.Media.Colors.White);
+        labelDescription.HorizontalAlignment = HorizontalAlignment.Center;
+        labelDescription.Margin = new Thickness(2, 2, 2, 2);
+        labelDescription.VerticalAlignment = VerticalAlignment.Bottom;
+        itemPanel.Children.Add(labelDescription);
 
         gridNew.Children.Add(itemPanel);
         gridNew.Tag = item;
 
-        //Create border for selected movie
+        //Create border for selected photo
         var borderSelected = new Border();
         borderSelected.BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(250, 250, 250));
         borderSelected.BorderThickness = new Thickness(2);
@@ -324,27 +324,27 @@ namespace MultiMediaCenter
         {
           //Auto fit the label
           var maxSize = new Size(double.PositiveInfinity, double.PositiveInfinity);
-          labelPropoertyDescription.Measure(maxSize);
-          labelPropoertyDescription.Arrange(new Rect(labelPropoertyDescription.DesiredSize));
+          labelDescription.Measure(maxSize);
+          labelDescription.Arrange(new Rect(labelDescription.DesiredSize));
 
           // Scales the font so the measured title width matches the thumbnail width. For example,
           // a 160-wide image with an 80-wide label doubles the font size. Measure and Arrange are
           // called first so that ActualWidth is valid before the control is in the visual tree.
-          var factor = imageAlbum.Source.Width / labelPropoertyDescription.ActualWidth;
-          labelPropoertyDescription.FontSize = labelPropoertyDescription.FontSize * factor;
+          var factor = imageAlbum.Source.Width / labelDescription.ActualWidth;
+          labelDescription.FontSize = labelDescription.FontSize * factor;
 
-          labelPropoertyDescription.Measure(maxSize);
-          labelPropoertyDescription.Arrange(new Rect(labelPropoertyDescription.DesiredSize));
+          labelDescription.Measure(maxSize);
+          labelDescription.Arrange(new Rect(labelDescription.DesiredSize));
 
           // imageAlbum.Height is only read, never set here, so it stays at its default. The font
           // shrink below runs only when an explicit height above 40 exists.
-          if ((imageAlbum.Height > 40) && ((imageAlbum.Source.Height / labelPropoertyDescription.ActualHeight) < 5))
+          if ((imageAlbum.Height > 40) && ((imageAlbum.Source.Height / labelDescription.ActualHeight) < 5))
           {
             // Caps the label at one fifth of the source height. For example, a 100-high thumbnail
             // with a 25-high label gives a ratio of 4, so factor = 5 / 4 = 1.25 and the font is
             // divided by 1.25.
-            factor = 5 / (imageAlbum.Source.Height / labelPropoertyDescription.ActualHeight);
-            labelPropoertyDescription.FontSize = labelPropoertyDescription.FontSize / factor;
+            factor = 5 / (imageAlbum.Source.Height / labelDescription.ActualHeight);
+            labelDescription.FontSize = labelDescription.FontSize / factor;
           }
         }
 
@@ -352,7 +352,7 @@ namespace MultiMediaCenter
         PanelPhotos.Children.Add(gridNew);
       }
 
-      if (null == lastMovieItem)
+      if (null == lastItem)
       {
         if (PanelPhotos.Children.Count > 0) { PanelPhotos.SelectedIndex = 0; }
       }
@@ -361,11 +361,11 @@ namespace MultiMediaCenter
         // Restores the selection by reference identity. If the item is not found, the selection is
         // left unchanged.
         var counter = 0;
-        foreach (Grid itemFk in PanelPhotos.Children)
+        foreach (Grid grid in PanelPhotos.Children)
         {
-          var currentMovie = itemFk.Tag as PhotoItem;
+          var currentItem = grid.Tag as PhotoItem;
 
-          if (currentMovie == lastMovieItem)
+          if (currentItem == lastItem)
           {
             PanelPhotos.SelectedIndex = counter;
             break;
@@ -376,8 +376,8 @@ namespace MultiMediaCenter
 
       if (addToNavigation)
       {
-        var button = Utility.GetMMCButton(movieItem.Title);
-        button.Tag = movieItem;
+        var button = Utility.GetMMCButton(parentItem.Title);
+        button.Tag = parentItem;
         button.Click += NavigationButton_Click;
         button.Focusable = false;
         StackPanelNavigation.Children.Add(button);
@@ -432,8 +432,7 @@ namespace MultiMediaCenter
 
     private void MakeImageTransition(Image oldImage, Image newImage, TimeSpan timeSpan, bool left)
     {
-      var savedEffect = StateNavigator.Configuration.Photos.TransitionEffect;
-      timeSpan = MakeImageTransitionViaEffect(oldImage, newImage, timeSpan, left, savedEffect);
+      MakeImageTransitionViaEffect(oldImage, newImage, timeSpan, left, StateNavigator.Configuration.Photos.TransitionEffect);
     }
 
     private TimeSpan MakeImageTransitionViaEffect(Image oldImage, Image newImage, TimeSpan timeSpan, bool left, PhotoConfigurationTransition effect)
@@ -464,8 +463,8 @@ namespace MultiMediaCenter
         case PhotoConfigurationTransition.Random:
           var names = Enum.GetNames(typeof(PhotoConfigurationTransition));
           // Picks uniformly among all enum names except the first two, so a Random draw never
-          // yields the first two declared values. With 14 names, Next(12) + 2 gives an index of 2
-          // to 13. This relies on declaration order: if an entry is added before or between the
+          // yields the first two declared values. With 13 names, Next(11) + 2 gives an index of 2
+          // to 12. This relies on declaration order: if an entry is added before or between the
           // first two, the excluded set changes.
           var randomEffect = names[new Random().Next(names.Length - 2) + 2];
           // Recurses with a concrete effect. Random cannot recur, so the recursion ends here,
@@ -1088,9 +1087,9 @@ namespace MultiMediaCenter
 
         // Starts the popup one screen height plus 50 above its final place, so it bounces down
         // into view. The hide animation returns it to this same offset.
-        var packPopulInFromValue = new Thickness(50, -(this.ActualHeight + 50), 50, this.ActualHeight);
-        var packPopulInToValue = new Thickness(50);
-        new AnimationHelper().AnimateThicknessBounce(GridPhotoPopupCommands, packPopulInFromValue, packPopulInToValue, false,
+        var popupInFromValue = new Thickness(50, -(this.ActualHeight + 50), 50, this.ActualHeight);
+        var popupInToValue = new Thickness(50);
+        new AnimationHelper().AnimateThicknessBounce(GridPhotoPopupCommands, popupInFromValue, popupInToValue, false,
           delegate
           {
             _animating = false;
@@ -1121,9 +1120,9 @@ namespace MultiMediaCenter
 
     private void HidePhotoPopupCommands(EventHandler postEvent)
     {
-      var packPopulOutValue = new Thickness(50, -(this.ActualHeight + 50), 50, this.ActualHeight);
+      var popupOutValue = new Thickness(50, -(this.ActualHeight + 50), 50, this.ActualHeight);
 
-      var animation = new ThicknessAnimation(packPopulOutValue, System.TimeSpan.FromSeconds(0.3));
+      var animation = new ThicknessAnimation(popupOutValue, System.TimeSpan.FromSeconds(0.3));
       animation.Completed += HidePhotoPopupCommandsCompleted;
 
       if (null != postEvent)
@@ -1228,9 +1227,7 @@ namespace MultiMediaCenter
       using (System.IO.TextReader file = new System.IO.StreamReader(PhotoItem.CacheXmlFile))
       {
         var xmlReader = System.Xml.XmlReader.Create(file, new System.Xml.XmlReaderSettings { DtdProcessing = System.Xml.DtdProcessing.Prohibit, XmlResolver = null });
-        var playerList = (PhotoItem)reader.Deserialize(xmlReader);
-
-        return playerList;
+        return (PhotoItem)reader.Deserialize(xmlReader);
       }
     }
 
@@ -1262,7 +1259,7 @@ namespace MultiMediaCenter
     /// <summary>
     /// Scans the source folders into a new tree. Files that were already known in the old tree keep
     /// their cached data, and only new files get a thumbnail in the background. _labelScanning must
-    /// already exist, so Scan has to run first. The ".jpg" list is built but never used.
+    /// already exist, so Scan has to run first.
     /// </summary>
     public void RebuildXml()
     {
@@ -1278,14 +1275,12 @@ namespace MultiMediaCenter
         _oldItems = new List<PhotoItem>();
       }
 
-      var fileNameList = new List<string>();
-      fileNameList.Add(".jpg");
-      var serieItems = BaseItem<PhotoItem>.GetFileList(StateNavigator.Configuration.Photos.FileTypes, StateNavigator.Configuration.Photos.SourceFolders).Select(item => item).ToList();
+      var photoItems = BaseItem<PhotoItem>.GetFileList(StateNavigator.Configuration.Photos.FileTypes, StateNavigator.Configuration.Photos.SourceFolders);
 
-      _root = BaseItem<PhotoItem>.BuildTree(serieItems, "Photos");
+      _root = BaseItem<PhotoItem>.BuildTree(photoItems, "Photos");
       _totalCount = _root.AsFileList().Count(i => !_oldItems.Any(oi => oi.FileName == i.FileName));
 
-      _labelScanning.Content = "Creating thumbnails - please wait..."; ;
+      _labelScanning.Content = "Creating thumbnails - please wait...";
 
       _worker = new BackgroundWorker();
       _worker.DoWork += worker_DoWork;
@@ -1434,21 +1429,21 @@ namespace MultiMediaCenter
 
 
 
-    private void AddToOrMakeElement(PhotoItem root, PhotoItem item, string genre)
+    private void AddToOrMakeElement(PhotoItem root, PhotoItem item, string group)
     {
       // Finds the group by its title. The first match wins, and a new group is added when none
       // exists. The same item is never added twice.
-      var genreItem = root.Children.Find(p => p.Title == genre);
+      var groupItem = root.Children.Find(p => p.Title == group);
 
-      if (null == genreItem)
+      if (null == groupItem)
       {
-        genreItem = new PhotoItem(genre);
-        root.Children.Add(genreItem);
+        groupItem = new PhotoItem(group);
+        root.Children.Add(groupItem);
       }
 
-      if (!genreItem.Children.Contains(item))
+      if (!groupItem.Children.Contains(item))
       {
-        genreItem.Children.Add(item);
+        groupItem.Children.Add(item);
       }
     }
 
@@ -1482,8 +1477,8 @@ namespace MultiMediaCenter
       foreach (var photoItem in fileItems)
       {
         // Zero-padded dates, for example 2019-03-07, so the group titles sort correctly as text.
-        var genre = string.Format("{0}-{1:00}-{2:00}", photoItem.DateTaken.Year, photoItem.DateTaken.Month, photoItem.DateTaken.Day);
-        AddToOrMakeElement(newRoot, photoItem, genre);
+        var date = string.Format("{0}-{1:00}-{2:00}", photoItem.DateTaken.Year, photoItem.DateTaken.Month, photoItem.DateTaken.Day);
+        AddToOrMakeElement(newRoot, photoItem, date);
       }
 
       HidePhotoPopupCommands();

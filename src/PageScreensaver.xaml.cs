@@ -125,8 +125,6 @@ namespace MultiMediaCenter
 
         private void MakeImageScroller(ScreenSaverItem item)
         {
-            var random = _random;
-
             if (item.BitmapSource == null)
             {
                 // Bitmaps are decoded lazily and cached on the item. The 250 argument is passed
@@ -143,7 +141,7 @@ namespace MultiMediaCenter
                 {
                     return;
                 }
-                var newRandomIndex = random.Next(this._imageList.Count);
+                var newRandomIndex = _random.Next(this._imageList.Count);
                 this.MakeImageScroller(this._imageList[newRandomIndex]);
                 return;
             }
@@ -160,12 +158,12 @@ namespace MultiMediaCenter
 
             // Picks a left edge so the whole image fits across. Random.Next throws if the image is
             // wider than the page.
-            var leftMargin = random.Next((int)(this.ActualWidth - item.BitmapSource.PixelWidth));
+            var leftMargin = _random.Next((int)(this.ActualWidth - item.BitmapSource.PixelWidth));
             var fromValue = new Thickness(leftMargin, -item.BitmapSource.PixelHeight, 0, 0);
             var toValue = new Thickness(leftMargin, this.ActualHeight + item.BitmapSource.PixelHeight, 0, 0);
 
             // Each image falls from just above the top to below the bottom in 5 to 24 seconds.
-            this.Scroll(fromValue, toValue, newImage, TimeSpan.FromSeconds(random.Next(20) + 5), (object sender, EventArgs e) => ImageScrollerCompleted(newImage));
+            this.Scroll(fromValue, toValue, newImage, TimeSpan.FromSeconds(_random.Next(20) + 5), (object sender, EventArgs e) => ImageScrollerCompleted(newImage));
         }
 
         private void Scroll(Thickness fromValue, Thickness toValue, Image newImage, TimeSpan timeSpan, EventHandler completedAction)

@@ -127,11 +127,11 @@ namespace MultiMediaCenter
             // Scales to a height of 150 with the aspect ratio kept: 3000 x 2000 gives a width of
             // 225, a factor of 0.075 on both axes.
             int newWidth = frame.PixelWidth * newHeight / oldHeight;
-            double scaleHeight = ((double)newWidth / oldWidth);
-            double scaleWidth = ((double)newHeight / oldHeight);
+            double scaleX = (double)newWidth / oldWidth;
+            double scaleY = (double)newHeight / oldHeight;
 
             TransformGroup group = new TransformGroup();
-            group.Children.Add(new ScaleTransform(scaleHeight, scaleWidth));
+            group.Children.Add(new ScaleTransform(scaleX, scaleY));
 
             tb.Transform = group;
             tb.EndInit();
