@@ -63,16 +63,16 @@ namespace MultiMediaCenter
                     Directory.CreateDirectory(directory);
                 }
                 this.ThumbnailImageFileName = directory + "\\" + Guid.NewGuid().ToString() + ".jpg";
-                MemoryStream imageSource = null;
+                MemoryStream memoryStream = null;
 
                 try
                 {
                     // The bytes are loaded into memory so the decoder does not keep the source
                     // image file open.
                     byte[] bytes = File.ReadAllBytes(this.ImageFileName);
-                    imageSource = new MemoryStream(bytes);
+                    memoryStream = new MemoryStream(bytes);
 
-                    var decoder = BitmapDecoder.Create(imageSource, BitmapCreateOptions.None, BitmapCacheOption.None);
+                    var decoder = BitmapDecoder.Create(memoryStream, BitmapCreateOptions.None, BitmapCacheOption.None);
                     var frame = decoder.Frames[0];
                     // An embedded thumbnail is used as is when the image has one. Only otherwise
                     // is the full frame scaled.
@@ -110,8 +110,6 @@ namespace MultiMediaCenter
                     using (Stream fileStream = File.Create(this.ThumbnailImageFileName))
                     {
                         jpegEncoder.Save(fileStream);
-                        fileStream.Close();
-                        fileStream.Dispose();
                     }
                 }
                 catch (Exception )
@@ -120,7 +118,7 @@ namespace MultiMediaCenter
                 }
                 finally
                 {
-                    if (imageSource != null) imageSource.Close();
+                    if (memoryStream != null) memoryStream.Close();
                 }
             }
         }
@@ -218,12 +216,11 @@ namespace MultiMediaCenter
                     {
                         genre = tf.Text;
                     }
-                    var tfs = results.Tag.Frames.GetFramesByType<TimeFrame>();
+                    var timeFrames = results.Tag.Frames.GetFramesByType<TimeFrame>();
                     // Only the first time frame in the tag is used for Date.
-                    if (tfs.Length > 0)
+                    if (timeFrames.Length > 0)
                     {
-                        TimeFrame tfa = tfs[0];
-                        this.Date = tfa.Timestamp;
+                        this.Date = timeFrames[0].Timestamp;
                     }
                     if (!String.IsNullOrEmpty(title))
                     {

@@ -248,16 +248,16 @@ namespace MultiMediaCenter
 					// Items that are not files are counted as subfolders. This assumes every child
 					// is either a file or a folder.
 					int fileCount = (from i in musicItem.Children where i.IsFile == true select i).Count();
-					int sumFolders = musicItem.Children.Count - fileCount;
-					if (sumFolders > 0)
+					int folderCount = musicItem.Children.Count - fileCount;
+					if (folderCount > 0)
 					{
-						if(sumFolders == 1)
+						if(folderCount == 1)
 						{
 							TextBlockMusicInfo.Text = "Folder contains one folder";
 						}
 						else
 						{
-							TextBlockMusicInfo.Text = "Folder contains " + sumFolders + " folders";
+							TextBlockMusicInfo.Text = "Folder contains " + folderCount + " folders";
 						}
 					}
 					string prefix = "Folder contains ";
@@ -622,19 +622,18 @@ namespace MultiMediaCenter
 
 		private MusicItem DeserializeMusic(string fileName)
 		{
-			XmlSerializer x = new XmlSerializer(typeof(MusicItem));
+			XmlSerializer serializer = new XmlSerializer(typeof(MusicItem));
 			using (TextReader tr = new StreamReader(fileName))
 			{
-				MusicItem item = (MusicItem)x.Deserialize(tr);
-				return item;
+				return (MusicItem)serializer.Deserialize(tr);
 			}
 		}
 
 		private void SaveMusicXml()
 		{
-			XmlSerializer x = new XmlSerializer(typeof (MusicItem));
+			XmlSerializer serializer = new XmlSerializer(typeof (MusicItem));
 			TextWriter tw = new StreamWriter(MusicItem.CacheXmlFile);
-			x.Serialize(tw, _root);
+			serializer.Serialize(tw, _root);
 			tw.Close();
 		}
 
@@ -646,16 +645,16 @@ namespace MultiMediaCenter
 		{
 			if (_root != null)
 			{
-				_oldItems = (from baseItem in _root.AsList() select baseItem).ToList();
+				_oldItems = _root.AsList();
 			}
 			else
 			{
 				_oldItems = new List<MusicItem>();
 			}
 			// The file listing runs on the UI thread. Only the metadata pass runs on the worker.
-			List<MusicItem> resultList = (from item in MusicItem.GetFileList(StateNavigator.Configuration.Music.FileTypes, StateNavigator.Configuration.Music.SourceFolders) select item).ToList();
-			_root = MusicItem.BuildTree(resultList, "Music");
-			_labelScanning.Content = string.Format("Collectiong meta information - please wait...");
+			List<MusicItem> musicItems = MusicItem.GetFileList(StateNavigator.Configuration.Music.FileTypes, StateNavigator.Configuration.Music.SourceFolders);
+			_root = MusicItem.BuildTree(musicItems, "Music");
+			_labelScanning.Content = "Collectiong meta information - please wait...";
 			_worker = new BackgroundWorker();
 			_worker.DoWork += new DoWorkEventHandler(worker_DoWork);
 			_worker.WorkerReportsProgress = true;
@@ -1281,12 +1280,12 @@ namespace MultiMediaCenter
 				if (item.IsFolder == true)
 				{
 					List<MusicItem> items = item.AsFileList();
-					foreach (MusicItem item2 in items)
+					foreach (MusicItem fileItem in items)
 					{
-						if (item2.IsFile == true)
+						if (fileItem.IsFile == true)
 						{
-							_playlist.Children.Add(item2);
-							AddPlaylistItem(item2);
+							_playlist.Children.Add(fileItem);
+							AddPlaylistItem(fileItem);
 						}
 					}
 				}
@@ -1373,9 +1372,9 @@ namespace MultiMediaCenter
 			{
 				try
 				{
-					XmlSerializer x = new XmlSerializer(typeof(MusicItem));
+					XmlSerializer serializer = new XmlSerializer(typeof(MusicItem));
 					TextWriter tw = new StreamWriter(fileName);
-					x.Serialize(tw, _playlist);
+					serializer.Serialize(tw, _playlist);
 					tw.Close();
 				}
 				catch
