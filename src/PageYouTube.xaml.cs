@@ -205,12 +205,12 @@ namespace MultiMediaCenter
       InitializeNavigation();
     }
 
-    private void AddElementsToYouTubePanel(YouTubeItem YouTubeItem, bool addToNavigation)
+    private void AddElementsToYouTubePanel(YouTubeItem youTubeItem, bool addToNavigation)
     {
-      AddElementsToYouTubePanel(YouTubeItem, addToNavigation, null);
+      AddElementsToYouTubePanel(youTubeItem, addToNavigation, null);
     }
 
-    private void AddElementsToYouTubePanel(YouTubeItem youTubeItem, bool addToNavigation, YouTubeItem lastMovieItem)
+    private void AddElementsToYouTubePanel(YouTubeItem youTubeItem, bool addToNavigation, YouTubeItem lastItem)
     {
       PanelYouTubeVideos.Children.Clear();
       // Ordering by IsFile puts folders (false) before videos. OrderBy is stable, so items keep
@@ -230,9 +230,9 @@ namespace MultiMediaCenter
         rectangle.Fill = (SolidColorBrush)FindResource("SolidBrushPopupBackground");
         panel.Children.Add(rectangle);
 
-        StackPanel grid = new StackPanel();
-        grid.Margin = new Thickness(5.0, 5.0, 5.0, 5.0);
-        grid.Orientation = Orientation.Vertical;
+        StackPanel itemPanel = new StackPanel();
+        itemPanel.Margin = new Thickness(5.0, 5.0, 5.0, 5.0);
+        itemPanel.Orientation = Orientation.Vertical;
 
         Image image = new Image();
         image.Margin = new Thickness(2.0, 2.0, 2.0, 2.0);
@@ -240,7 +240,7 @@ namespace MultiMediaCenter
         image.VerticalAlignment = VerticalAlignment.Stretch;
         image.Tag = child;
         LoadImageThumbnail(child, image);
-        grid.Children.Add(image);
+        itemPanel.Children.Add(image);
 
         Label label = new Label();
         label.Foreground = new SolidColorBrush(Colors.Black);
@@ -250,9 +250,9 @@ namespace MultiMediaCenter
         label.HorizontalAlignment = HorizontalAlignment.Center;
         label.Margin = new Thickness(2.0, 2.0, 2.0, 2.0);
         label.VerticalAlignment = VerticalAlignment.Bottom;
-        grid.Children.Add(label);
+        itemPanel.Children.Add(label);
 
-        panel.Children.Add(grid);
+        panel.Children.Add(itemPanel);
         panel.Tag = child;
 
         Border border = new Border();
@@ -279,32 +279,32 @@ namespace MultiMediaCenter
           }
           // The caption is scaled so its width matches the thumbnail width. For example, with a
           // width of 120 and a 240-pixel label, the factor is 0.5 and font size 14 becomes 7.
-          var f1 = thumbnailWidth / label.ActualWidth;
-          label.FontSize = label.FontSize * f1;
+          var widthFactor = thumbnailWidth / label.ActualWidth;
+          label.FontSize = label.FontSize * widthFactor;
           label.Measure(size);
           label.Arrange(new Rect(label.DesiredSize));
-          int thumbnailHeigth;
-          if (!int.TryParse(child.ThumbnailHeight, out thumbnailHeigth))
+          int thumbnailHeight;
+          if (!int.TryParse(child.ThumbnailHeight, out thumbnailHeight))
           {
-            thumbnailHeigth = 90;
+            thumbnailHeight = 90;
           }
           // For thumbnails taller than 40, the caption may use at most a fifth of the height. For
-          // example, with a height of 90 and a 30-pixel label, f2 is 3, f3 is 5/3, and the font
-          // shrinks to 60%.
-          if (thumbnailHeigth > 40)
+          // example, with a height of 90 and a 30-pixel label, heightRatio is 3, shrinkFactor is
+          // 5/3, and the font shrinks to 60%.
+          if (thumbnailHeight > 40)
           {
-            var f2 = thumbnailHeigth / label.ActualHeight;
-            if (f2 < 5)
+            var heightRatio = thumbnailHeight / label.ActualHeight;
+            if (heightRatio < 5)
             {
-              var f3 = 5 / f2;
-              label.FontSize = label.FontSize / f3;
+              var shrinkFactor = 5 / heightRatio;
+              label.FontSize = label.FontSize / shrinkFactor;
             }
           }
         }
         PanelYouTubeVideos.Children.Add(panel);
       }
 
-      if (lastMovieItem == null)
+      if (lastItem == null)
       {
         if (PanelYouTubeVideos.Children.Count > 0)
         {
@@ -319,7 +319,7 @@ namespace MultiMediaCenter
         foreach (UIElement element in PanelYouTubeVideos.Children)
         {
           YouTubeItem tag = (YouTubeItem)(element as Grid).Tag;
-          if (tag == lastMovieItem)
+          if (tag == lastItem)
           {
             PanelYouTubeVideos.SelectedIndex = index;
             break;
@@ -431,15 +431,15 @@ namespace MultiMediaCenter
         bytesDownloaded = ReadWriteStream(stream, fileStream);
       }
       // Fewer than 2048 bytes written means the first stream gave no usable video, so the download
-      // is redone with GetStream(false) into an .lfv file. The short .mp4 file stays on disk. A
+      // is redone with GetStream(false) into an .flv file. The short .mp4 file stays on disk. A
       // stopped download is not tried again and is marked cancelled.
       if (bytesDownloaded < 2048 && !_worker.CancellationPending)
       {
-        _downloadingItem.FileName = YouTubeItem.DownloadFolder + "\\" + Utility.StripIllegalCharactersFromFileName(_downloadingItem.Title) + ".lfv";
+        _downloadingItem.FileName = YouTubeItem.DownloadFolder + "\\" + Utility.StripIllegalCharactersFromFileName(_downloadingItem.Title) + ".flv";
 
         if (File.Exists(_downloadingItem.FileName))
         {
-          _downloadingItem.FileName = YouTubeItem.DownloadFolder + "\\" + Guid.NewGuid().ToString() + ".lfv";
+          _downloadingItem.FileName = YouTubeItem.DownloadFolder + "\\" + Guid.NewGuid().ToString() + ".flv";
         }
         using (FileStream fileStream = new FileStream(_downloadingItem.FileName, FileMode.Create, FileAccess.Write))
         using (Stream stream = _downloadingItem.GetStream(false))
@@ -456,7 +456,7 @@ namespace MultiMediaCenter
       // picked up by StartDownloadOfNextFile.
       if (_worker == null)
       {
-        DownloadYouTubeVideo2(item);
+        StartDownload(item);
       }
       else
       {
@@ -482,7 +482,7 @@ namespace MultiMediaCenter
       StackPanelActionInfo.BeginAnimation(OpacityProperty, animation);
     }
 
-    private void DownloadYouTubeVideo2(YouTubeItem item)
+    private void StartDownload(YouTubeItem item)
     {
       DoubleAnimation animation = new DoubleAnimation(.0, .7, TimeSpan.FromSeconds(1));
       StackPanelDownloadProgress.BeginAnimation(OpacityProperty, animation);
@@ -557,7 +557,7 @@ namespace MultiMediaCenter
       {
         if (!File.Exists(itemToDownload.FileName))
         {
-          DownloadYouTubeVideo2(itemToDownload);
+          StartDownload(itemToDownload);
           return;
         }
       }
@@ -642,8 +642,8 @@ namespace MultiMediaCenter
     {
       StateNavigator.PauseAudio();
       WebBrowserYouTube.Navigate(new Uri(item.EmbedUrl));
-      LabelLfvPlayerTitle.Content = item.Title;
-      GridLfvPlayer.Visibility = Visibility.Visible;
+      LabelFlvPlayerTitle.Content = item.Title;
+      GridFlvPlayer.Visibility = Visibility.Visible;
       if (isFromPlaylist)
       {
         _playlistTimer = new System.Windows.Forms.Timer();
@@ -672,10 +672,10 @@ namespace MultiMediaCenter
       {
         // The end-of-list actions (shutdown, repeat, resume audio) run here only when the embedded
         // browser player is showing.
-        if (GridLfvPlayer.Visibility == Visibility.Visible)
+        if (GridFlvPlayer.Visibility == Visibility.Visible)
         {
           WebBrowserYouTube.NavigateToString("about:blank");
-          GridLfvPlayer.Visibility = Visibility.Collapsed;
+          GridFlvPlayer.Visibility = Visibility.Collapsed;
           if (_shutdownWhenDone)
           {
             // Shutdown takes precedence over repeat when both flags are set.
@@ -940,11 +940,11 @@ namespace MultiMediaCenter
           GoBack();
         }
       }
-      else if (GridLfvPlayer.Visibility == Visibility.Visible)
+      else if (GridFlvPlayer.Visibility == Visibility.Visible)
       {
         if (e.Button == MediaCenterButton.Clear || e.Button == MediaCenterButton.Back)
         {
-          ButtonLfvPlayerClose_Click(null, null);
+          ButtonFlvPlayerClose_Click(null, null);
         }
       }
       else if (GridPlaylist.Visibility == Visibility.Visible)
@@ -1168,13 +1168,13 @@ namespace MultiMediaCenter
       {
         // The folder being left is passed on so the parent view can reselect it instead of jumping
         // to the first item.
-        YouTubeItem lastMovieItem = (YouTubeItem)(StackPanelNavigation.Children[StackPanelNavigation.Children.Count - 1] as Button).Tag;
+        YouTubeItem lastItem = (YouTubeItem)(StackPanelNavigation.Children[StackPanelNavigation.Children.Count - 1] as Button).Tag;
         StackPanelNavigation.Children.RemoveAt(StackPanelNavigation.Children.Count - 1);
         if (StackPanelNavigation.Children.Count >= 1)
         {
           if (StackPanelNavigation.Children.Count == 1)
           {
-            AddElementsToYouTubePanel(_root, false, lastMovieItem);
+            AddElementsToYouTubePanel(_root, false, lastItem);
           }
           else
           {
@@ -1182,7 +1182,7 @@ namespace MultiMediaCenter
             Button button = element as Button;
             if (button != null)
             {
-              AddElementsToYouTubePanel((YouTubeItem)button.Tag, false, lastMovieItem);
+              AddElementsToYouTubePanel((YouTubeItem)button.Tag, false, lastItem);
             }
           }
         }
@@ -1203,8 +1203,8 @@ namespace MultiMediaCenter
     }
     private void worker_ProgressChanged(object sender, ProgressChangedEventArgs e)
     {
-      int no = e.ProgressPercentage;
-      _labelScanning.Content = string.Format("Creating thumbnails {0} of {1}  - please wait...", no, TotalCount);
+      int count = e.ProgressPercentage;
+      _labelScanning.Content = string.Format("Creating thumbnails {0} of {1}  - please wait...", count, TotalCount);
     }
 
     private void worker_DoWork(object sender, DoWorkEventArgs e)
@@ -1557,9 +1557,9 @@ namespace MultiMediaCenter
     {
       if (_playlist != null && _playlist.Children.Count > 1)
       {
-        Random randon = new Random();
+        Random random = new Random();
         // Random keys from 0 to 999 decide the order. Ties keep their previous relative order.
-        _playlist.Children = _playlist.Children.OrderBy(item => randon.Next(1000)).ToList();
+        _playlist.Children = _playlist.Children.OrderBy(item => random.Next(1000)).ToList();
         RefreshPlaylist();
         ListBoxPlaylist.SelectedIndex = 0;
         SavePlayList();
@@ -1672,7 +1672,7 @@ namespace MultiMediaCenter
       GridPlaylist.Visibility = Visibility.Hidden;
     }
 
-    private void ButtonLfvPlayerClose_Click(object sender, RoutedEventArgs e)
+    private void ButtonFlvPlayerClose_Click(object sender, RoutedEventArgs e)
     {
       if (_playlistTimer != null)
       {
@@ -1680,7 +1680,7 @@ namespace MultiMediaCenter
       }
       // Loading a blank page stops playback in the embedded browser before it is hidden.
       WebBrowserYouTube.NavigateToString("about:blank");
-      GridLfvPlayer.Visibility = Visibility.Collapsed;
+      GridFlvPlayer.Visibility = Visibility.Collapsed;
       StateNavigator.ResumeAudio();
     }
 

@@ -21,7 +21,7 @@ namespace MultiMediaCenter
         /// Each quality constant is appended as-is to the get_video URL built in
         /// GetVideoFileUrlFromLink, so a non-empty value must begin with "&amp;".
         /// </summary>
-        private const string VideoQualityLflv = "";
+        private const string VideoQualityFlv = "";
         private const string VideoQualityMp4Normal = "&fmt=18";
         private const string VideoQualityMp4HD = "&fmt=22";
 
@@ -382,7 +382,7 @@ namespace MultiMediaCenter
             //// 3. Normal flash video, Swf File, FLV
             if (stream == null)
             {
-                stream = TryGetStream(GetVideoFileUrlFromLink(VideoQualityLflv));
+                stream = TryGetStream(GetVideoFileUrlFromLink(VideoQualityFlv));
             }
 
             return stream;
@@ -465,12 +465,12 @@ namespace MultiMediaCenter
 
                 // This is the token length, not an end index. If no "&" follows the token, IndexOf
                 // gives -1, the length is negative, Substring throws, and the catch returns null.
-                int endOfT = htmlText.IndexOf("&", indexOfT + 3) - (indexOfT + 3);
-                string t = htmlText.Substring(indexOfT + 3, endOfT);
+                int tokenLength = htmlText.IndexOf("&", indexOfT + 3) - (indexOfT + 3);
+                string token = htmlText.Substring(indexOfT + 3, tokenLength);
 
                 string uri = "http://www.youtube.com/get_video?video_id={0}&t={1}";
-                string encoded = string.Format(uri, VideoId, t);
-                return encoded + videoQuality;
+                string videoUrl = string.Format(uri, VideoId, token);
+                return videoUrl + videoQuality;
             }
             catch (System.Exception)
             {
@@ -516,7 +516,7 @@ namespace MultiMediaCenter
 
             if (stream == null)
             {
-                url = GetVideoFileUrlFromLink(VideoQualityLflv);
+                url = GetVideoFileUrlFromLink(VideoQualityFlv);
             }
             else
             {
